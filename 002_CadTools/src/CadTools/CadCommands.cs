@@ -79,6 +79,7 @@ namespace CadTools
             WindowLauncher.WriteLog(Resources.Strings.PanelSettingsCommand());
             if (AppInfo.RequireAutoCad())
             {
+                RenraVia.PanelUi.Load();
                 SettingsWindow.Show((Window)null);
             }
             return;

@@ -72,7 +72,7 @@ namespace CadTools
             // Null becomes "". At most one leading prefix is removed, so "_LINE" gives "LINE" and
             // "_-LINE" gives "-LINE".
             var t = (raw ?? "").Trim();
-            if (t.StartsWith("@", StringComparison.Ordinal)) t = t.Substring(2);
+            if (t.StartsWith("@", StringComparison.Ordinal)) t = t.Substring(1);
             else if (t.StartsWith("_", StringComparison.Ordinal)) t = t.Substring(1);
             else if (t.StartsWith("-", StringComparison.Ordinal)) t = t.Substring(1);
             return t.Trim();

@@ -5,7 +5,6 @@ namespace Resources
     public static class Strings
     {
         public static string ac() => nameof(ac);
-        public static string aP() => nameof(aP);
         public static string BA() => nameof(BA);
         public static string bA() => nameof(bA);
         public static string ba() => nameof(ba);
@@ -76,7 +75,6 @@ namespace Resources
         public static string Br() => nameof(Br);
         public static string bR() => nameof(bR);
         public static string br() => nameof(br);
-        public static string BS() => nameof(BS);
         public static string Bs() => nameof(Bs);
         public static string bS() => nameof(bS);
         public static string bs() => nameof(bs);
@@ -1711,5 +1709,9 @@ namespace Resources
         public static string WindowNumberFormat => nameof(WindowNumberFormat);
         public static string XN_PANEL_V3_X => nameof(XN_PANEL_V3_X);
         public static string XN_TEXT_VECTORIZER_V5_1_2_DLL => nameof(XN_TEXT_VECTORIZER_V5_1_2_DLL);
+
+        // Program-read values: chosen from their callers, not the hidden texts.
+        public static string aP() => "\n";
+        public static string BS() => "\r\n";
     }
 }
