@@ -6,6 +6,7 @@ using Xunit;
 
 namespace RenraVia.Tests
 {
+    [Collection("AppData")]
     public class AliasManagerTests
     {
         [Theory]

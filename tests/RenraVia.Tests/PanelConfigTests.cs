@@ -5,6 +5,7 @@ using Xunit;
 
 namespace RenraVia.Tests
 {
+    [Collection("AppData")]
     public class PanelConfigTests
     {
         [Fact]

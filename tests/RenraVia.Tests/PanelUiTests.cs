@@ -4,6 +4,7 @@ using Xunit;
 
 namespace RenraVia.Tests
 {
+    [Collection("AppData")]
     public class PanelUiTests
     {
         [Fact]
