@@ -1,0 +1,50 @@
+// Stand-in for Autodesk.AutoCAD.Runtime (command registration attributes), Autodesk.AutoCAD.Colors,
+// Autodesk.AutoCAD.GraphicsSystem and Autodesk.AutoCAD.Windows: only what the plug-in names.
+using System;
+
+namespace Autodesk.AutoCAD.Runtime
+{
+    /// <summary>How a command runs. Modal is the default; the others can be combined.</summary>
+    [Flags]
+    public enum CommandFlags
+    {
+        Modal = 0,
+        Transparent = 1,
+        UsePickSet = 2,
+        Session = 0x200000,
+    }
+
+    /// <summary>Marks a method as the command typed as GlobalName (case-insensitive).</summary>
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
+    public sealed class CommandMethodAttribute : Attribute
+    {
+        public CommandMethodAttribute(string globalName) : this(globalName, CommandFlags.Modal) { }
+        public CommandMethodAttribute(string globalName, CommandFlags flags) { GlobalName = globalName; Flags = flags; }
+        public string GlobalName { get; }
+        public CommandFlags Flags { get; }
+    }
+}
+
+namespace Autodesk.AutoCAD.Colors
+{
+    /// <summary>How an entity's color is given: by its layer, by its block, or by an index.</summary>
+    public enum ColorMethod { ByLayer = 192, ByBlock = 193, ByAci = 195 }
+}
+
+namespace Autodesk.AutoCAD.GraphicsSystem
+{
+    /// <summary>Only named through a using alias in the plug-in; nothing of it is called.</summary>
+    public sealed class Manager { }
+}
+
+namespace Autodesk.AutoCAD.Windows
+{
+    /// <summary>Only named through a using alias in the plug-in; nothing of it is called.</summary>
+    public class MenuItem { }
+
+    /// <summary>The host's main window; the console host has no window handle.</summary>
+    public sealed class Window
+    {
+        public IntPtr Handle => IntPtr.Zero;
+    }
+}
