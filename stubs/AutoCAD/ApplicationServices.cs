@@ -28,6 +28,9 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
         public static void SetSystemVariable(string name, object value) => Host.Current.SetSystemVariable(name, value);
 
+        /// <summary>A message box in AutoCAD; the console host prints it.</summary>
+        public static void ShowAlertDialog(string message) => Host.Current.Write("\n** " + message + " **");
+
         /// <summary>Shows a window without blocking; the window is whatever object has a Show() method.</summary>
         public static void ShowModelessWindow(object window)
         {
