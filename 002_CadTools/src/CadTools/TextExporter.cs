@@ -219,14 +219,11 @@ namespace CadTools
             // when there is no UI.
             string initialDir = GetDrawingFolderOrDocuments(doc);
 
-            // Without a UI no dialog can be shown, so a file name is built directly inside the
-            // drawing's folder or Documents.
+            // Without a UI no dialog can be shown, so the proposed name (it already carries the
+            // suffix and stamp) is used directly inside the drawing's folder or Documents.
             if (!WindowLauncher.HasUi)
             {
-                return Path.Combine(initialDir, Path.GetFileNameWithoutExtension(proposedFileName)
-                    + Strings.TXT_EXPORT_FILE_SUFFIX
-                    + DateTime.Now.ToString(Strings.FMT_COORD_EXPORT_STAMP)
-                    + Strings.EXT_CSV);
+                return Path.Combine(initialDir, proposedFileName);
             }
 
             var dlg = new Microsoft.Win32.SaveFileDialog

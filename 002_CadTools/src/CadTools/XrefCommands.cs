@@ -168,7 +168,7 @@ namespace CadTools {
             // Both counts match on reason text. MarkOffending appends further reasons to an edge,
             // so Contains still finds each marker when an edge carries several.
             int offenders = queue.Count(e => e.Offending && e.Reason.Contains(Strings.rp()));
-            int extRefs = queue.Count(e => e.Offending && e.Reason.Contains(Strings.wT()));
+            int extRefs = queue.Count(e => e.Offending && e.Reason.Contains(Strings.qx()));
 
             // ---------- 4. report ----------
             var rsb = new StringBuilder();
@@ -584,8 +584,6 @@ namespace CadTools {
                         ed.WriteMessage(Strings.rF() + bound + Strings.rf());
                     if (stillXref.Count > 0)
                         ed.WriteMessage(string.Format(Strings.rG(), stillXref.Count, string.Join(Strings.Rc(), stillXref)));
-                    if (editErrs.Count > 0)
-                        ed.WriteMessage(Strings.rg() + string.Join(Strings.Rc(), editErrs));
 
                     if (unattachCombo.Count > 0) {
                         var detachIds = new ObjectIdCollection();
@@ -606,6 +604,8 @@ namespace CadTools {
                         Editor pe = ed;
                         pe.WriteMessage(Strings.rh() + detached + Strings.rI());
                     }
+                    if (editErrs.Count > 0)
+                        ed.WriteMessage(Strings.rg() + string.Join(Strings.Rc(), editErrs));
                 }
             } catch (System.Exception exx) {
                 ed.WriteMessage(Strings.ri() + exx.Message + Strings.rJ());
@@ -709,10 +709,11 @@ namespace CadTools {
                         rsb.Append(Strings.aP() + indent + branch + edge.XrefName + Strings.oL() + kind + Strings.rT() + edge.RawPath);
                         continue;
                     }
-                    XrefNode target = nodes[edge.TargetKey];
-                    string label = string.IsNullOrEmpty(target.FileName) ? edge.XrefName : target.FileName;
+                    // A target past the MaxFiles cap has no node: it is listed by its xref name and not expanded.
+                    nodes.TryGetValue(edge.TargetKey, out XrefNode target);
+                    string label = string.IsNullOrEmpty(target?.FileName) ? edge.XrefName : target.FileName;
                     string flag = edge.Offending ? Strings.fv() + edge.Reason + Strings.rt() : Strings.w();
-                    if (!string.IsNullOrEmpty(target.ReadError))
+                    if (!string.IsNullOrEmpty(target?.ReadError))
                         flag += Strings.rU();
                     string head = Strings.aP() + indent + branch + label + Strings.oL() + kind + Strings.v() + flag;
                     if (onPath.Contains(edge.TargetKey)) {
