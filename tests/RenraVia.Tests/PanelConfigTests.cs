@@ -11,9 +11,14 @@ namespace RenraVia.Tests
         [Fact]
         public void Export_ThenReload_LoadsFile_AndBadFileFallsBack()
         {
-            PanelConfig.Reload();
-            var path = PanelConfig.ExportInteractive(null);
-            Assert.Equal(PanelConfig.FilePath, path);
+            // XN_PANELCFG from the stand-in's command line, where there is no UI: the default path.
+            var path = PanelConfig.FilePath;
+            File.Delete(path);
+            var output = new StringWriter();
+            var host = new AutoCadStandIn.Host(TextReader.Null, output);
+            host.LoadPlugin(typeof(PanelConfig).Assembly.Location);
+            host.Execute("XN_PANELCFG");
+            Assert.Contains(path, output.ToString());
 
             PanelConfig.Reload();
             Assert.Null(PanelConfig.Error);
