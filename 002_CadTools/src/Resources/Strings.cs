@@ -296,6 +296,7 @@ namespace Resources
         public static string DO() => nameof(DO);
         public static string Do() => nameof(Do);
         public static string dO() => nameof(dO);
+        public static string @do() => nameof(@do);
         public static string DP() => nameof(DP);
         public static string Dp() => nameof(Dp);
         public static string dP() => nameof(dP);
@@ -633,6 +634,7 @@ namespace Resources
         public static string IF() => nameof(IF);
         public static string If() => nameof(If);
         public static string iF() => nameof(iF);
+        public static string @if() => nameof(@if);
         public static string IG() => nameof(IG);
         public static string Ig() => nameof(Ig);
         public static string iG() => nameof(iG);
@@ -664,6 +666,7 @@ namespace Resources
         public static string IN() => nameof(IN);
         public static string In() => nameof(In);
         public static string iN() => nameof(iN);
+        public static string @in() => nameof(@in);
         public static string IO() => nameof(IO);
         public static string Io() => nameof(Io);
         public static string iO() => nameof(iO);
@@ -683,6 +686,7 @@ namespace Resources
         public static string IS() => nameof(IS);
         public static string Is() => nameof(Is);
         public static string iS() => nameof(iS);
+        public static string @is() => nameof(@is);
         public static string IT() => nameof(IT);
         public static string It() => nameof(It);
         public static string iT() => nameof(iT);
