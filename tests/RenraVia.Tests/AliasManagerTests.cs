@@ -9,6 +9,8 @@ namespace RenraVia.Tests
     [Collection("AppData")]
     public class AliasManagerTests
     {
+        public AliasManagerTests() => TestAppData.Use();
+
         [Theory]
         [InlineData("@LINE", "LINE")]
         [InlineData("@", "")]

@@ -9,6 +9,8 @@ namespace RenraVia.Tests
     [Collection("AppData")]
     public class LispToolTests
     {
+        public LispToolTests() => TestAppData.Use();
+
         [Fact]
         public void LispTools_LoadBundlesOnceThenSendTheirCommands()
         {

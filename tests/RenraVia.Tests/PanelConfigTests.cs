@@ -8,6 +8,8 @@ namespace RenraVia.Tests
     [Collection("AppData")]
     public class PanelConfigTests
     {
+        public PanelConfigTests() => TestAppData.Use();
+
         [Fact]
         public void Export_ThenReload_LoadsFile_AndBadFileFallsBack()
         {

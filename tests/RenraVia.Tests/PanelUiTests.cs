@@ -7,6 +7,8 @@ namespace RenraVia.Tests
     [Collection("AppData")]
     public class PanelUiTests
     {
+        public PanelUiTests() => TestAppData.Use();
+
         [Fact]
         public void Remember_KeepsNewestFirstOnceAndAtMostEight()
         {

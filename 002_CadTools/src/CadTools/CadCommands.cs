@@ -77,13 +77,18 @@ namespace CadTools
         public void OpenPanelSettings()
         {
             WindowLauncher.WriteLog(Resources.Strings.PanelSettingsCommand());
-            if (AppInfo.RequireAutoCad())
+            if (AppInfo.RequireAutoCad() && AppInfo.B())
             {
                 RenraVia.PanelUi.Load();
-                SettingsWindow.Show((Window)null);
+                OpenSettingsWindow();
             }
             return;
         }
+
+        /// <summary>
+        /// Kept apart from the command, so its gate runs before SettingsWindow's WPF types are loaded.
+        /// </summary>
+        private static void OpenSettingsWindow() => SettingsWindow.Show((Window)null);
 
         [CommandMethod("XN_HKTEST")]
         public void MainWorkflow()
