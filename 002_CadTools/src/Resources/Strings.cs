@@ -1510,7 +1510,6 @@ namespace Resources
         public static string w() => nameof(w);
         public static string wT() => nameof(wT);
         public static string Ww() => nameof(Ww);
-        public static string WX() => nameof(WX);
         public static string AC_CORE_DIR_PRIMARY => nameof(AC_CORE_DIR_PRIMARY);
         public static string AC_CORE_DIR_SECONDARY => nameof(AC_CORE_DIR_SECONDARY);
         public static string AnalyzeError => nameof(AnalyzeError);
@@ -1711,5 +1710,8 @@ namespace Resources
         public static string WindowNumberFormat => nameof(WindowNumberFormat);
         public static string XN_PANEL_V3_X => nameof(XN_PANEL_V3_X);
         public static string XN_TEXT_VECTORIZER_V5_1_2_DLL => nameof(XN_TEXT_VECTORIZER_V5_1_2_DLL);
+
+        // Program-read values: chosen from their callers, not the hidden texts.
+        public static string WX() => "quotes.txt";
     }
 }
