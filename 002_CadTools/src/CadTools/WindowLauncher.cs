@@ -41,7 +41,7 @@ namespace CadTools
         public static string GetLogPath() => LogPath;
 
         public static bool HasUi =>
-            !Process.GetCurrentProcess().ProcessName.StartsWith("acad", StringComparison.OrdinalIgnoreCase);
+            Process.GetCurrentProcess().ProcessName.StartsWith("acad", StringComparison.OrdinalIgnoreCase);
 
         public static void ShowMainWindow()
         {

@@ -24,6 +24,13 @@ namespace Licensing
         public static string ScanStatePath => System.IO.Path.Combine(ConfigDir, Resources.Strings.Tn());
         public static string ResultSeenPath => System.IO.Path.Combine(ConfigDir, Resources.Strings.TO());
         public static string DropPath => System.IO.Path.Combine(ConfigDir, Resources.Strings.To());
+        public static string OutputSingle => Resources.Strings.sO();
+        public static string OutputPerDwg => Resources.Strings.sr();
+        public static string OutputMerge => Resources.Strings.so();
+        public static string OrientLandscape => Resources.Strings.Landscape;
+        public static string OrientPortrait => Resources.Strings.Portrait;
+        public static string ScaleCustom => Resources.Strings.sU();
+        public static string ScaleFit => Resources.Strings.st();
 
         /// <summary>
         /// Returns w() both when the file is missing and when reading fails; callers cannot tell

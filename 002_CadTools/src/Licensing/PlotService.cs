@@ -700,7 +700,7 @@ namespace Licensing
                     double scaleMm = PaperHelpers.PositiveOrDefault(s.ScaleMm);
                     // PositiveOrDefault keeps zero or negative input from reaching CustomScale.
                     double scaleUnits = PaperHelpers.PositiveOrDefault(s.ScaleUnits);
-                    var cs = new CustomScale(scaleUnits, scaleMm);
+                    var cs = new CustomScale(scaleMm, scaleUnits);
                     Try("UseStandardScale", () => psv.SetUseStandardScale(ps, false));
                     Try(Strings.LabelCustomScale + scaleUnits.ToString(Strings.PsltsScaleNumberFormat)
                         + Strings.LabelCustomScaleEnd, () => psv.SetCustomPrintScale(ps, cs));

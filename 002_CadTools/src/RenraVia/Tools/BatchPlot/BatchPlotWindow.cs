@@ -20,11 +20,12 @@ namespace RenraVia.Tools.BatchPlot;
 ///
 /// 通信：本窗口不直接操作图纸，所有操作经由当前 CAD 文档的
 /// SendStringToExecute（异步）交给 CAD 端，双方通过 JobStorage 的文件交换数据：
-///   XNPlotInternal ENV       枚举打印机/介质/样式表
-///   XNPlotInternal SCAN      扫描文件夹里的图纸
-///   XNPlotInternal BRIDGE    在图纸上框选范围
-///   XNPlotInternal DROP      把资源管理器拖进来的文件夹/.dwg 扫描进队列
-///   XNPlotInternal PRINT     逐图打印，写结果文件
+///   XN_BATCHPLOT_ENV       枚举打印机/介质/样式表
+///   XN_BATCHPLOT_SCAN      扫描文件夹里的图纸
+///   XN_BATCHPLOT_PICK      在图纸上点选图号文字
+///   XN_BATCHPLOT_ADD       把资源管理器拖进来的文件夹/.dwg 扫描进队列
+///   XN_BATCHPLOT_RUN       逐图打印，写结果文件
+/// 命令串以空格结尾，CAD 才会执行。
 /// </summary>
 public partial class BatchPlotWindow : Window
 {
@@ -133,7 +134,7 @@ public partial class BatchPlotWindow : Window
         try { File.Delete(JobStorage.EnvPath); } catch { }
         _envPending = true;
         SetStatus("正在枚举打印机与打印样式表（CAD 在后台执行，可能要几秒）…");
-        Send2Cad("XNPlotInternal ENV");
+        Send2Cad("XN_BATCHPLOT_ENV ");
     }
 
     private void FillCombosFromEnv()
@@ -244,7 +245,7 @@ public partial class BatchPlotWindow : Window
         try { File.Delete(JobStorage.JobPath); } catch { }
         _scanPending = true;
         SetStatus("正在扫描图纸（CAD 后台执行）…");
-        Send2Cad("XNPlotInternal SCAN");
+        Send2Cad("XN_BATCHPLOT_SCAN ");
     }
 
     // ------------------------------------------------------------------ 设置界面 → 设置模型
@@ -552,7 +553,7 @@ public partial class BatchPlotWindow : Window
             SetStatus("没有活动的 CAD 文档，无法框选。");
             return;
         }
-        if (Send2Cad("XNPlotInternal BRIDGE"))
+        if (Send2Cad("XN_BATCHPLOT_PICK "))
             Hide();
     }
 
@@ -582,7 +583,7 @@ public partial class BatchPlotWindow : Window
         JobStorage.SaveSettings(_s);
         JobStorage.SaveJob(new PlotJob { Settings = _s, Sheets = _sheets });
         try { File.Delete(JobStorage.ResultPath); } catch { }
-        if (Send2Cad("XNPlotInternal PRINT"))
+        if (Send2Cad("XN_BATCHPLOT_RUN "))
         {
             SetStatus($"正在打印 {_sheets.Count} 张图纸到「{OutputModes.ModeLabel(mode)}」，请切回 CAD 查看逐图出图过程；打印过程中可随时停止。");
             Hide();
@@ -639,7 +640,7 @@ public partial class BatchPlotWindow : Window
         try { File.Delete(JobStorage.ScanStatePath); } catch { }
         _scanPending = true;
         SetStatus($"正在扫描这 {files.Count} 个拖入的文件/文件夹（CAD 后台执行）…");
-        Send2Cad("XNPlotInternal DROP");
+        Send2Cad("XN_BATCHPLOT_ADD ");
     }
 
     /// <summary>切回 CAD 再回到工具时：对照 CAD 端写入的设置与结果文件。</summary>
