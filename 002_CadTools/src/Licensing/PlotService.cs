@@ -864,7 +864,7 @@ namespace Licensing
                     if (File.Exists(f)) {
                         var dst = UniqueOutputPath(outFolder,
                             StripUnderline(Path.GetFileNameWithoutExtension(f)));
-                        File.Move(f, dst, true);
+                        File.Move(f, dst);
                         kept.Add(dst);
                     }
                 if (kept.Count > 0) log(string.Format(Strings.SplitFilesDemoted, kept.Count));

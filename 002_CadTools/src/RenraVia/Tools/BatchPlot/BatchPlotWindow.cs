@@ -399,9 +399,14 @@ public partial class BatchPlotWindow : Window
 
     private static string? PickFolder(Window owner, string title, string initial)
     {
+#if NETFRAMEWORK
+        using var dlg = new System.Windows.Forms.FolderBrowserDialog { Description = title, SelectedPath = Directory.Exists(initial) ? initial : "" };
+        return dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK ? dlg.SelectedPath : null;
+#else
         var dlg = new Microsoft.Win32.OpenFolderDialog { Title = title };
         if (Directory.Exists(initial)) dlg.InitialDirectory = initial;
         return dlg.ShowDialog(owner) == true ? dlg.FolderName : null;
+#endif
     }
 
     private void TxtSource_TextChanged(object sender, TextChangedEventArgs e)
