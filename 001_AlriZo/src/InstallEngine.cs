@@ -367,10 +367,10 @@ namespace AlriZo
             long done = 0;
             int lastPercent = -1;
 
-            // The trailing backslash makes the prefix test match only inside the root. For
+            // The trailing separator makes the prefix test match only inside the root. For
             // example, C:\files2\a does not pass for root C:\files\.
-            string srcRoot = Path.GetFullPath(payloadDir).TrimEnd('\\') + "\\";
-            string dstRoot = Path.GetFullPath(stageDir).TrimEnd('\\') + "\\";
+            string srcRoot = Path.GetFullPath(payloadDir).TrimEnd('\\') + Path.DirectorySeparatorChar;
+            string dstRoot = Path.GetFullPath(stageDir).TrimEnd('\\') + Path.DirectorySeparatorChar;
 
             foreach (var src in files)
             {
@@ -424,7 +424,7 @@ namespace AlriZo
             {
                 string flavorDir = Path.Combine(stageDir, flavor);
                 RequireFile(flavorDir, "RenraVia.dll", 50000);
-                RequireFile(flavorDir, "itextsharp.dll", 10000);
+                RequireFile(flavorDir, "iTextSharp.LGPLv2.Core.dll", 10000);
                 RequireFile(flavorDir, "quotes.txt", 1);
                 RequireFile(Path.Combine(flavorDir, "lisp"), "renravia.vlx", 1000);
                 RequireFile(Path.Combine(flavorDir, "lisp"), "linout.vlx", 1000);
@@ -632,7 +632,7 @@ namespace AlriZo
         /// </summary>
         private string InstallUninstaller()
         {
-            string source = Process.GetCurrentProcess().MainModule.FileName;
+            string source = typeof(InstallEngine).Assembly.Location;
             string dir = Path.GetDirectoryName(AppInfo.UninstallerPath);
             if (!String.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             if (String.Equals(source, AppInfo.UninstallerPath, StringComparison.OrdinalIgnoreCase))

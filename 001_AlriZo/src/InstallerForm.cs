@@ -1011,6 +1011,10 @@ namespace AlriZo
             StartOptions opt = new StartOptions();
             opt.InstallDir = _installDir;
             opt.Uninstall = true;
+            // The dialog cleans the same AutoCAD targets this page detected.
+            opt.RegRoots = _options.RegRoots;
+            opt.OverrideYear = _options.OverrideYear;
+            opt.SkipCadCheck = _options.SkipCadCheck;
 
             using (UninstallForm dlg = new UninstallForm(opt))
                 dlg.ShowDialog(this);

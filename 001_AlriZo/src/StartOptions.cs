@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+
+namespace AlriZo
+{
+    /// <summary>
+    /// What the command line asked for. Program.Main fills it; both forms only read it.
+    /// </summary>
+    internal sealed class StartOptions
+    {
+        /// <summary>Folder to install to or uninstall from. Blank means the default folder.</summary>
+        public string InstallDir;
+        /// <summary>Set by --uninstall, which opens UninstallForm instead of the installer.</summary>
+        public bool Uninstall;
+        /// <summary>AutoCAD product keys to use instead of scanning HKCU, e.g. HKCU\Software\X\ACAD-1.</summary>
+        public List<string> RegRoots = new List<string>();
+        /// <summary>Year given to every override root. Null lets DetectAutoCad use its default.</summary>
+        public int? OverrideYear;
+        /// <summary>Skips the running-AutoCAD check before install and uninstall.</summary>
+        public bool SkipCadCheck;
+    }
+}
