@@ -270,6 +270,12 @@ namespace AlriZo
             _details.Visible = true;
 
             _primary.Text = result.Success ? "完成" : "重试";
+            if (result.Success)
+            {
+                _primary.BackColor = UiTheme.Blue;
+                _primary.HoverColor = UiTheme.BlueDark;
+                _primary.PressedColor = Color.FromArgb(30, 64, 175);
+            }
             _primary.Enabled = true;
             _secondary.Enabled = true;
             _secondary.Visible = !result.Success;
