@@ -700,7 +700,7 @@ namespace Licensing
                     double scaleMm = PaperHelpers.PositiveOrDefault(s.ScaleMm);
                     // PositiveOrDefault keeps zero or negative input from reaching CustomScale.
                     double scaleUnits = PaperHelpers.PositiveOrDefault(s.ScaleUnits);
-                    var cs = new CustomScale(scaleUnits, scaleMm);
+                    var cs = new CustomScale(scaleMm, scaleUnits);
                     Try("UseStandardScale", () => psv.SetUseStandardScale(ps, false));
                     Try(Strings.LabelCustomScale + scaleUnits.ToString(Strings.PsltsScaleNumberFormat)
                         + Strings.LabelCustomScaleEnd, () => psv.SetCustomPrintScale(ps, cs));
@@ -864,7 +864,7 @@ namespace Licensing
                     if (File.Exists(f)) {
                         var dst = UniqueOutputPath(outFolder,
                             StripUnderline(Path.GetFileNameWithoutExtension(f)));
-                        File.Move(f, dst, true);
+                        File.Move(f, dst);
                         kept.Add(dst);
                     }
                 if (kept.Count > 0) log(string.Format(Strings.SplitFilesDemoted, kept.Count));
