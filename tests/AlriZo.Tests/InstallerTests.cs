@@ -133,6 +133,30 @@ namespace AlriZo.Tests
             Assert.Empty(Leftovers());
         }
 
+        [Fact]
+        public void InstallsBuiltPayload()
+        {
+            // The installer's build lays the plug-in's payload out beside AlriZo.exe:
+            // 001_AlriZo/bin/<configuration>/net48/files, as this test runs from tests/AlriZo.Tests/bin/<configuration>/net48.
+            string bin = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            string config = Path.GetFileName(Path.GetDirectoryName(bin));
+            string payload = Path.GetFullPath(Path.Combine(bin, "..", "..", "..", "..", "..", "001_AlriZo", "bin", config, "net48", "files"));
+            string product = MakeAcadKey(string.Empty);
+
+            InstallResult result = _engine.Install(new InstallRequest
+            {
+                InstallDir = _installDir,
+                PayloadDir = payload,
+                Targets = _engine.DetectAutoCad(null, null),
+                SkipCadCheck = true
+            }, null);
+
+            Assert.True(result.Success, result.Message + "\n" + string.Join("\n", result.Details));
+            Assert.True(File.Exists(Path.Combine(_installDir, "net8", "iTextSharp.LGPLv2.Core.dll")));
+            using (var app = Registry.CurrentUser.OpenSubKey(product + @"\Applications\RenraVia"))
+                Assert.Equal(Path.Combine(_installDir, "net48", "RenraVia.dll"), app.GetValue("LOADER"));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
