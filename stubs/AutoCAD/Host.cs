@@ -31,6 +31,7 @@ namespace AutoCadStandIn
     {
         private static Host _current;
         private static readonly List<string> ProbeDirs = new List<string>();
+        private static readonly Dictionary<string, Assembly> Plugins = new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
         private readonly TextReader _in;
         private readonly TextWriter _out;
         private readonly LinkedList<string> _pending = new LinkedList<string>();
@@ -48,11 +49,6 @@ namespace AutoCadStandIn
                 string hit = ProbeDirs.Select(d => Path.Combine(d, file)).FirstOrDefault(File.Exists);
                 return hit == null ? null : Assembly.LoadFrom(hit);
             };
-#if !NETFRAMEWORK
-            // WPF's managed assemblies from the downloaded Windows desktop runtime package (see the csproj).
-            var wpf = typeof(Host).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == "WpfAssemblyDir")?.Value;
-            if (wpf != null && Directory.Exists(wpf)) ProbeDirs.Add(wpf);
-#endif
         }
 
         public Host(TextReader input, TextWriter output)
@@ -90,8 +86,12 @@ namespace AutoCadStandIn
         {
             path = Path.GetFullPath(path);
             ProbeDirs.Add(Path.GetDirectoryName(path));
-            string name = AssemblyName.GetAssemblyName(path).Name;
-            Assembly asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name) ?? Assembly.LoadFrom(path);
+            if (!Plugins.TryGetValue(path, out Assembly asm))
+#if NETFRAMEWORK
+                Plugins[path] = asm = Assembly.LoadFrom(path);
+#else
+                Plugins[path] = asm = new PluginContext().LoadFromAssemblyPath(path);
+#endif
             Type[] types;
             try { types = asm.GetTypes(); }
             catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
@@ -266,6 +266,62 @@ namespace AutoCadStandIn
             if (cur.Length > 0) items.Add(cur.ToString());
             return items;
         }
+
+#if !NETFRAMEWORK
+        /// <summary>
+        /// The plug-in's load context. It takes WPF's managed assemblies (PresentationFramework,
+        /// PresentationCore, WindowsBase, System.Xaml, ...) from the Windows desktop runtime package
+        /// the build downloads (see the csproj), so command classes that name WPF types can be
+        /// JIT-compiled on Linux; everything else, the stand-in included, comes from the default context.
+        /// A context of its own is needed because .NET's shared framework has its own WindowsBase.
+        /// </summary>
+        private sealed class PluginContext : System.Runtime.Loader.AssemblyLoadContext
+        {
+            private static readonly string Wpf = typeof(Host).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == "WpfAssemblyDir")?.Value;
+
+            public PluginContext() : base("plug-in") { }
+
+            protected override Assembly Load(AssemblyName name)
+            {
+                string src = Wpf == null ? null : Path.Combine(Wpf, name.Name + ".dll");
+                return src != null && File.Exists(src) ? LoadFromAssemblyPath(IlOnlyCopy(src)) : null;
+            }
+
+            /// <summary>
+            /// The package holds ReadyToRun images built for Windows, which .NET on Linux refuses to load.
+            /// A copy marked IL-only, without the native-code header and the native data directories,
+            /// loads as plain IL. Copies are kept in the temp folder.
+            /// </summary>
+            private static string IlOnlyCopy(string src)
+            {
+                string dst = Path.Combine(Path.GetTempPath(), "AutoCAD-standin-wpf", Path.GetFileNameWithoutExtension(src) + "-" + new FileInfo(src).Length.ToString("x") + "-il.dll");
+                if (File.Exists(dst)) return dst;
+                byte[] b = File.ReadAllBytes(src);
+                int cor, opt;
+                using (var pe = new System.Reflection.PortableExecutable.PEReader(new MemoryStream(b)))
+                {
+                    cor = pe.PEHeaders.CorHeaderStartOffset;
+                    opt = pe.PEHeaders.PEHeaderStartOffset;
+                    // The module initializers start WPF's native parts (C++/CLI, DirectWrite); they return at once instead.
+                    var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+                    foreach (var mh in md.GetTypeDefinition(System.Reflection.Metadata.Ecma335.MetadataTokens.TypeDefinitionHandle(1)).GetMethods())
+                    {
+                        var m = md.GetMethodDefinition(mh);
+                        if (md.GetString(m.Name) == ".cctor" && m.RelativeVirtualAddress != 0 && pe.PEHeaders.TryGetDirectoryOffset(new System.Reflection.PortableExecutable.DirectoryEntry(m.RelativeVirtualAddress, 1), out int at))
+                            b[at + ((b[at] & 3) == 2 ? 1 : 12)] = 0x2A; // ret
+                    }
+                }
+                foreach (int dir in new[] { 0, 1, 3, 5, 9, 10, 12, 13 }) Array.Clear(b, opt + 112 + dir * 8, 8); // PE32+ data directories: exports, imports, exceptions, relocations, TLS, load config, IAT, delay imports
+                BitConverter.GetBytes((BitConverter.ToInt32(b, cor + 16) & ~4) | 1).CopyTo(b, cor + 16); // flags: IL-only, not an IL library
+                Array.Clear(b, cor + 64, 8); // no ReadyToRun header
+                Directory.CreateDirectory(Path.GetDirectoryName(dst));
+                string tmp = dst + "." + Guid.NewGuid().ToString("N");
+                File.WriteAllBytes(tmp, b);
+                try { File.Move(tmp, dst); } catch (IOException) { File.Delete(tmp); }
+                return dst;
+            }
+        }
+#endif
 
         internal static Point3d? ParsePoint(string s)
         {
