@@ -144,7 +144,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static readonly string[] Names = { "None", Pdf };
         public static readonly string[] StyleSheets = { "acad.ctb", "monochrome.ctb", "Grayscale.ctb" };
 
-        private static readonly string[] PdfMedia = new[] { ("A0", 1189, 841), ("A1", 841, 594), ("A2", 594, 420), ("A3", 420, 297), ("A4", 297, 210) }
+        private static readonly string[] PdfMedia = new[] { ("A4", 297, 210), ("A3", 420, 297), ("A2", 594, 420), ("A1", 841, 594), ("A0", 1189, 841) }
             .SelectMany(p => new[] { (p.Item1, p.Item2, p.Item3), (p.Item1, p.Item3, p.Item2) })
             .Select(p => string.Format(CultureInfo.InvariantCulture, "ISO_full_bleed_{0}_({1:0.00}_x_{2:0.00}_MM)", p.Item1, p.Item2, p.Item3))
             .ToArray();
