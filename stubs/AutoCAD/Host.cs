@@ -72,7 +72,7 @@ namespace AutoCadStandIn
 
         private static int Main(string[] args)
         {
-            Console.OutputEncoding = Encoding.UTF8;
+            Console.OutputEncoding = new UTF8Encoding(false);
             var host = new Host(Console.In, Console.Out);
             if (args.Length == 0) { Console.Error.WriteLine("usage: AutoCAD <plugin.dll> [drawing ...]"); return 2; }
             host.LoadPlugin(args[0]);
