@@ -73,8 +73,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             return Activate(new Document(db, path));
         }
 
-        public Document Open(string fileName) => Open(fileName, false);
-
         /// <summary>A new, unsaved drawing (Drawing1.dwg, Drawing2.dwg, ...).</summary>
         internal Document AddNew() => Activate(new Document(new Database(true, false), "Drawing" + ++_untitled + ".dwg"));
 

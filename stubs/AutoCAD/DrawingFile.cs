@@ -19,7 +19,7 @@
 //   { "type": "polyline", "points": [[x, y], ...], "closed": true, "elevation": 0 }
 //   { "type": "circle",   "center": [x, y], "radius": 5 }
 //   { "type": "insert",   "block": "A3FRAME", "at": [x, y], "scale": 1, "rotation": 0,
-//                         "attributes": [ { "tag": "NO", "text": "A-101", "at": [x, y], "height": 3.5 } ] }
+//                         "attributes": [ { "text": "A-101", "at": [x, y], "height": 3.5 } ] }
 // Points may have a third value (z). Paper layouts without "layouts" default to one, Layout1.
 using System;
 using System.IO;
@@ -107,7 +107,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         var br = new BlockReference(P(j["at"]), def.ObjectId) { Rotation = Deg(j["rotation"]), Scale = (double?)j["scale"] ?? 1 };
                         foreach (var a in j["attributes"] as JArray ?? new JArray())
                         {
-                            var att = new AttributeReference { Tag = (string)a["tag"] ?? "", TextString = (string)a["text"] ?? "", Position = P(a["at"], br.Position), Height = (double?)a["height"] ?? 2.5, Rotation = Deg(a["rotation"]) };
+                            var att = new AttributeReference { TextString = (string)a["text"] ?? "", Position = P(a["at"], br.Position), Height = (double?)a["height"] ?? 2.5, Rotation = Deg(a["rotation"]) };
                             Common(db, att, a);
                             attributes.Add((att, a["handle"] == null ? 0 : Handle(a["handle"])));
                         }

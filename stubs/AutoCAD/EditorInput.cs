@@ -22,7 +22,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public sealed class PromptEntityResult : PromptResult
     {
         public ObjectId ObjectId { get; internal set; }
-        public Point3d PickedPoint { get; internal set; }
     }
 
     public sealed class PromptPointResult : PromptResult { public Point3d Value { get; internal set; } }
@@ -58,7 +57,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public sealed class KeywordCollection : List<Keyword>
     {
-        public void Add(string globalName) => Add(globalName, globalName);
         public void Add(string globalName, string localName) => Add(new Keyword(globalName, localName));
         public string Default { get; set; }
 
@@ -78,7 +76,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         public PromptKeywordOptions(string message) : base(message) { }
         public KeywordCollection Keywords { get; } = new KeywordCollection();
-        public bool AllowNone { get; set; }
     }
 
     public sealed class PromptStringOptions : PromptOptions
@@ -94,7 +91,6 @@ namespace Autodesk.AutoCAD.EditorInput
         internal string Reject;
         internal readonly List<(Type Type, bool Exact)> Allowed = new List<(Type, bool)>();
         public PromptEntityOptions(string message) : base(message) { }
-        public bool AllowNone { get; set; }
         public void SetRejectMessage(string message) => Reject = message;
         public void AddAllowedClass(Type type, bool exactMatch) => Allowed.Add((type, exactMatch));
     }
@@ -112,7 +108,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptIntegerOptions(string message) : base(message) { }
         public bool AllowNegative { get; set; } = true;
         public bool AllowZero { get; set; } = true;
-        public bool AllowNone { get; set; }
         public int DefaultValue { get; set; }
         public bool UseDefaultValue { get; set; }
     }
@@ -155,12 +150,8 @@ namespace Autodesk.AutoCAD.EditorInput
                 string s = Read(options.Keywords.Display(options.Message) + ": ");
                 if (s == null) return new PromptResult { Status = PromptStatus.Cancel };
                 s = s.Trim();
-                if (s.Length == 0)
-                {
-                    if (options.Keywords.Default != null) return new PromptResult { Status = PromptStatus.OK, StringResult = options.Keywords.Default };
-                    if (options.AllowNone) return new PromptResult { Status = PromptStatus.None };
-                }
-                else if (options.Keywords.Match(s) is string k) return new PromptResult { Status = PromptStatus.OK, StringResult = k };
+                if (s.Length == 0 && options.Keywords.Default != null) return new PromptResult { Status = PromptStatus.OK, StringResult = options.Keywords.Default };
+                if (s.Length > 0 && options.Keywords.Match(s) is string k) return new PromptResult { Status = PromptStatus.OK, StringResult = k };
                 WriteMessage("\nInvalid option keyword.");
             }
         }
@@ -213,7 +204,7 @@ namespace Autodesk.AutoCAD.EditorInput
                     WriteMessage("\n" + (options.Reject ?? "Invalid object."));
                     continue;
                 }
-                return new PromptEntityResult { Status = PromptStatus.OK, ObjectId = hit.ObjectId, PickedPoint = Host.ParsePoint(s) ?? default };
+                return new PromptEntityResult { Status = PromptStatus.OK, ObjectId = hit.ObjectId };
             }
         }
 

@@ -56,10 +56,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class AttributeReference : DBText
-    {
-        public string Tag { get; set; } = "";
-    }
+    public class AttributeReference : DBText { }
 
     /// <summary>Multi-line text; Location is its top-left corner.</summary>
     public class MText : Entity
@@ -113,7 +110,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Point2d[] Vertices = new Point2d[0];
         public double Elevation { get; set; }
         public bool Closed { get; set; }
-        public int NumberOfVertices => Vertices.Length;
         private IEnumerable<Point3d> Points => Vertices.Select(v => new Point3d(v.X, v.Y, Elevation));
         public override double EndParam => Closed ? Vertices.Length : Vertices.Length - 1;
 

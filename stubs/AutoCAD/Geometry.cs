@@ -8,7 +8,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d(double x, double y) { X = x; Y = y; }
         public double X { get; }
         public double Y { get; }
-        public override string ToString() => $"({X},{Y})";
     }
 
     public struct Vector3d
@@ -29,7 +28,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-        public override string ToString() => $"({X},{Y},{Z})";
     }
 
     /// <summary>Affine transform: rows 0..2 of a 4x4 matrix (the last row is 0 0 0 1).</summary>

@@ -134,7 +134,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetPlotCentered(PlotSettings ps, bool centered) => ps.PlotCentered = centered;
         public void SetPlotPaperUnits(PlotSettings ps, PlotPaperUnit units) => ps.PlotPaperUnits = units == PlotPaperUnit.Pixels ? throw new ArgumentException("eInvalidInput: pixels") : units;
         public void SetPlotRotation(PlotSettings ps, PlotRotation rotation) => ps.PlotRotation = rotation;
-        public void SetPlotWindowArea(PlotSettings ps, Extents2d window) => ps.PlotWindowArea = window;
     }
 
     /// <summary>The stand-in's plot devices, media and plot style tables.</summary>
