@@ -77,18 +77,13 @@ namespace CadTools
         public void OpenPanelSettings()
         {
             WindowLauncher.WriteLog(Resources.Strings.PanelSettingsCommand());
-            if (AppInfo.RequireAutoCad() && AppInfo.B())
+            if (AppInfo.RequireAutoCad())
             {
                 RenraVia.PanelUi.Load();
-                OpenSettingsWindow();
+                SettingsWindow.Show((Window)null);
             }
             return;
         }
-
-        /// <summary>
-        /// Kept apart from the command, so its gate runs before SettingsWindow's WPF types are loaded.
-        /// </summary>
-        private static void OpenSettingsWindow() => SettingsWindow.Show((Window)null);
 
         [CommandMethod("XN_HKTEST")]
         public void MainWorkflow()

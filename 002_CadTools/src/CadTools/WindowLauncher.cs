@@ -46,14 +46,6 @@ namespace CadTools
         public static void ShowMainWindow()
         {
             if (!AppInfo.B()) return;
-            OpenMainWindow();
-        }
-
-        /// <summary>
-        /// Kept apart from the gate above, so the gate runs before the WPF types are loaded.
-        /// </summary>
-        private static void OpenMainWindow()
-        {
             // Only a loaded window is reused, because a closed WPF window cannot be shown again. A
             // hidden one is re-shown and then brought to the front.
             if (_win != null && _win.IsLoaded)
@@ -82,11 +74,6 @@ namespace CadTools
         public static void ShowHotkeyWindow()
         {
             if (!AppInfo.B()) return;
-            OpenHotkeyWindow();
-        }
-
-        private static void OpenHotkeyWindow()
-        {
             try
             {
                 WriteLog("XNHUB 命令开始执行");

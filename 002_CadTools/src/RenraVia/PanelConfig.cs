@@ -83,10 +83,9 @@ namespace RenraVia
 
         /// <summary>
         /// Writes the current configuration in the form Reload reads. With a UI the path is asked
-        /// with a save dialog; without one it goes to FilePath. owner is the dialog's Window; it is
-        /// typed object so that the no-UI path runs where WPF is not present.
+        /// with a save dialog, owned by owner; without one it goes to FilePath.
         /// </summary>
-        public static string ExportInteractive(object owner)
+        public static string ExportInteractive(System.Windows.Window owner)
         {
             var path = WindowLauncher.HasUi ? AskPath(owner) : FilePath;
             // An empty path means the dialog was cancelled.
@@ -99,7 +98,7 @@ namespace RenraVia
             return path;
         }
 
-        private static string AskPath(object owner)
+        private static string AskPath(System.Windows.Window owner)
         {
             var dlg = new Microsoft.Win32.SaveFileDialog
             {
@@ -108,7 +107,7 @@ namespace RenraVia
                 InitialDirectory = Path.GetDirectoryName(FilePath),
                 Title = "导出面板配置"
             };
-            var ok = owner is System.Windows.Window w ? dlg.ShowDialog(w) : dlg.ShowDialog();
+            var ok = owner != null ? dlg.ShowDialog(owner) : dlg.ShowDialog();
             return ok == true ? dlg.FileName : null;
         }
     }
