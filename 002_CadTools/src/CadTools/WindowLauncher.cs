@@ -119,14 +119,6 @@ namespace CadTools
         public static void ShowBatchPlotWindow()
         {
             if (!AppInfo.B()) return;
-            OpenBatchPlotWindow();
-        }
-
-        /// <summary>
-        /// Kept apart from the gate above, so the gate runs before the WPF types are loaded.
-        /// </summary>
-        private static void OpenBatchPlotWindow()
-        {
             try
             {
                 WriteLog("XNPLOT 批量打印命令开始执行");
