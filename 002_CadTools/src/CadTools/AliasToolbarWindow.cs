@@ -42,11 +42,11 @@ namespace CadTools
             top.Children.Add(_filter);
 
             var actions = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
-            var save = Button("保存", true); save.Click += (s, e) => Run(Save);
-            var merge = Button("写入 acad.lsp", false); merge.Click += (s, e) => Run(Merge);
-            var lisp = Button("生成别名 LSP", false); lisp.Click += (s, e) => Run(WriteLisp);
-            var reload = Button("重新载入", false); reload.Click += (s, e) => Run(Reload);
-            var close = Button("关闭", false); close.Click += (s, e) => Close();
+            var save = SettingsWindow.Button("保存", true); save.Click += (s, e) => Run(Save);
+            var merge = SettingsWindow.Button("写入 acad.lsp", false); merge.Click += (s, e) => Run(Merge);
+            var lisp = SettingsWindow.Button("生成别名 LSP", false); lisp.Click += (s, e) => Run(WriteLisp);
+            var reload = SettingsWindow.Button("重新载入", false); reload.Click += (s, e) => Run(Reload);
+            var close = SettingsWindow.Button("关闭", false); close.Click += (s, e) => Close();
             foreach (var b in new[] { save, merge, lisp, reload, close }) actions.Children.Add(b);
 
             var root = new System.Windows.Controls.DockPanel { Margin = new Thickness(14) };
@@ -120,17 +120,6 @@ namespace CadTools
             {
                 Header = header, IsReadOnly = readOnly, Width = width,
                 Binding = new System.Windows.Data.Binding(path) { Mode = readOnly ? System.Windows.Data.BindingMode.OneWay : System.Windows.Data.BindingMode.TwoWay, UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged }
-            };
-        }
-
-        private static System.Windows.Controls.Button Button(string text, bool primary)
-        {
-            return new System.Windows.Controls.Button
-            {
-                Content = text, MinWidth = 82, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(8, 0, 0, 0),
-                Background = primary ? new SolidColorBrush(Color.FromRgb(0x2f, 0x80, 0xed)) : Brushes.White,
-                Foreground = primary ? Brushes.White : new SolidColorBrush(Color.FromRgb(0x33, 0x41, 0x4f)),
-                BorderBrush = new SolidColorBrush(Color.FromRgb(0xd5, 0xdd, 0xe6)), BorderThickness = new Thickness(1), Cursor = System.Windows.Input.Cursors.Hand
             };
         }
     }

@@ -133,7 +133,7 @@ namespace CadTools
         /// The primary button is filled blue with white text. The other buttons are white with dark
         /// text.
         /// </summary>
-        private static System.Windows.Controls.Button Button(string text, bool primary)
+        internal static System.Windows.Controls.Button Button(string text, bool primary)
         {
             return new System.Windows.Controls.Button
             {
