@@ -11,7 +11,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.EditorInput
 {
-    public enum PromptStatus { OK = 5100, None = 5000, Keyword = -5005, Error = -5001, Cancel = -5002, Other = 5028 }
+    public enum PromptStatus { OK = 5100, None = 5000, Error = -5001, Cancel = -5002 }
 
     public class PromptResult
     {

@@ -56,18 +56,16 @@ namespace AutoCadStandIn
             _in = input;
             _out = output;
             _current = this;
-            string support = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AutoCAD", "Support");
+            // On Windows %APPDATA% always exists; on Linux .NET returns "" for it while ~/.config is missing.
+            string support = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "AutoCAD", "Support");
             Directory.CreateDirectory(support);
             _sysvars["ACAD"] = support;
-            _sysvars["FILEDIA"] = 1;
-            _sysvars["CMDECHO"] = 1;
         }
 
         /// <summary>The running host; code that needs one before any was made gets a silent one.</summary>
         public static Host Current => _current ?? new Host(TextReader.Null, TextWriter.Null);
 
         public DocumentCollection Documents { get; } = new DocumentCollection();
-        public IEnumerable<string> CommandNames => _commands.Keys;
         internal bool UsePickSet { get; private set; }
 
         private static int Main(string[] args)
@@ -220,9 +218,6 @@ namespace AutoCadStandIn
 
         internal object GetSystemVariable(string name)
         {
-            var doc = Documents.MdiActiveDocument;
-            if (name.Equals("DWGNAME", StringComparison.OrdinalIgnoreCase)) return doc == null ? "" : Path.GetFileName(doc.Name);
-            if (name.Equals("DWGPREFIX", StringComparison.OrdinalIgnoreCase)) return doc == null || !Path.IsPathRooted(doc.Name) ? "" : Path.GetDirectoryName(doc.Name) + Path.DirectorySeparatorChar;
             return _sysvars.TryGetValue(name, out var v) ? v : throw new ArgumentException("eInvalidInput: unknown system variable " + name);
         }
 
@@ -294,7 +289,9 @@ namespace AutoCadStandIn
             /// </summary>
             private static string IlOnlyCopy(string src)
             {
-                string dst = Path.Combine(Path.GetTempPath(), "AutoCAD-standin-wpf", Path.GetFileNameWithoutExtension(src) + "-" + new FileInfo(src).Length.ToString("x") + "-il.dll");
+                // The COFF machine of the copy is this process's own: .NET refuses an AMD64 image on Arm64.
+                ushort machine = System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? (ushort)0xAA64 : (ushort)0x8664;
+                string dst = Path.Combine(Path.GetTempPath(), "AutoCAD-standin-wpf", Path.GetFileNameWithoutExtension(src) + "-" + new FileInfo(src).Length.ToString("x") + "-" + machine.ToString("x4") + ".dll");
                 if (File.Exists(dst)) return dst;
                 byte[] b = File.ReadAllBytes(src);
                 int cor, opt;
@@ -302,6 +299,7 @@ namespace AutoCadStandIn
                 {
                     cor = pe.PEHeaders.CorHeaderStartOffset;
                     opt = pe.PEHeaders.PEHeaderStartOffset;
+                    BitConverter.GetBytes(machine).CopyTo(b, pe.PEHeaders.CoffHeaderStartOffset);
                     // The module initializers start WPF's native parts (C++/CLI, DirectWrite); they return at once instead.
                     var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
                     foreach (var mh in md.GetTypeDefinition(System.Reflection.Metadata.Ecma335.MetadataTokens.TypeDefinitionHandle(1)).GetMethods())

@@ -14,8 +14,8 @@ using Autodesk.AutoCAD.PlottingServices;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum PlotPaperUnit { Inches = 0, Millimeters = 1, Pixels = 2 }
-    public enum PlotType { Display = 0, Extents = 1, Limits = 2, View = 3, Window = 4, Layout = 5 }
+    public enum PlotPaperUnit { Inches = 0, Millimeters = 1 }
+    public enum PlotType { Extents = 1, Layout = 5 }
     public enum PlotRotation { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }
 
     /// <summary>Standard scales as paper units to drawing units (StdScaleAToB is A:B).</summary>
@@ -61,17 +61,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             foreach (var f in typeof(PlotSettings).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 f.SetValue(this, f.GetValue(other));
-        }
-
-        /// <summary>Paper units per drawing unit.</summary>
-        internal double ScaleRatio
-        {
-            get
-            {
-                if (!UseStandardScale) return CustomPrintScale.Numerator / CustomPrintScale.Denominator;
-                var m = Regex.Match(StdScaleType.ToString(), @"(\d+)To(\d+)");
-                return m.Success ? double.Parse(m.Groups[1].Value) / double.Parse(m.Groups[2].Value) : 0;
-            }
         }
     }
 
@@ -132,7 +121,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public void SetPlotCentered(PlotSettings ps, bool centered) => ps.PlotCentered = centered;
-        public void SetPlotPaperUnits(PlotSettings ps, PlotPaperUnit units) => ps.PlotPaperUnits = units == PlotPaperUnit.Pixels ? throw new ArgumentException("eInvalidInput: pixels") : units;
+        public void SetPlotPaperUnits(PlotSettings ps, PlotPaperUnit units) => ps.PlotPaperUnits = units;
         public void SetPlotRotation(PlotSettings ps, PlotRotation rotation) => ps.PlotRotation = rotation;
     }
 
@@ -165,7 +154,7 @@ namespace Autodesk.AutoCAD.PlottingServices
 {
     using Autodesk.AutoCAD.DatabaseServices;
 
-    public enum MatchingPolicy { MatchDisabled = 0, MatchEnabled = 1, MatchEnabledCustom = 2, MatchEnabledTmpCustom = 3 }
+    public enum MatchingPolicy { MatchDisabled = 0, MatchEnabled = 1 }
 
     /// <summary>What to plot: a layout and, optionally, settings that replace its own.</summary>
     public sealed class PlotInfo

@@ -9,7 +9,6 @@ namespace Autodesk.AutoCAD.Runtime
     public enum CommandFlags
     {
         Modal = 0,
-        Transparent = 1,
         UsePickSet = 2,
         Session = 0x200000,
     }
@@ -27,8 +26,8 @@ namespace Autodesk.AutoCAD.Runtime
 
 namespace Autodesk.AutoCAD.Colors
 {
-    /// <summary>How an entity's color is given: by its layer, by its block, or by an index.</summary>
-    public enum ColorMethod { ByLayer = 192, ByBlock = 193, ByAci = 195 }
+    /// <summary>Only named through a using alias in the plug-in; none of its values is used.</summary>
+    public enum ColorMethod { }
 }
 
 namespace Autodesk.AutoCAD.GraphicsSystem
