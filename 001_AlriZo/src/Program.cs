@@ -21,10 +21,18 @@ namespace AlriZo
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            if (options.Uninstall)
-                Application.Run(new UninstallForm(options));
-            else
-                Application.Run(new InstallerForm(options));
+            Form form;
+            try
+            {
+                form = options.Uninstall ? (Form)new UninstallForm(options) : new InstallerForm(options);
+            }
+            catch (ArgumentException ex)
+            {
+                // A bad --reg-root: RegPath.Parse's message is written for the user.
+                MessageBox.Show(ex.Message, "宋老板工具箱", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
+            Application.Run(form);
         }
 
         /// <summary>

@@ -73,6 +73,13 @@ namespace RenraVia.Tests
             var s1 = LayoutExtractor.ReadLayouts(_d1).Single(l => l.Name == "S1");
             Assert.Equal(("FRAME", 420.0, 297.0), (s1.Frame.Name, s1.Frame.Width, s1.Frame.Height));
             Assert.True(s1.Texts.Single().IsAttribute);
+
+            // An inch layout keeps its own size in mm; only a millimetre media name overrides it.
+            string mixed = Directory.CreateDirectory(Path.Combine(_root, "mixed")).FullName, text = ",\"entities\":[{\"type\":\"text\",\"text\":\"X\",\"at\":[1,1]}]}";
+            File.WriteAllText(Path.Combine(mixed, "m.dwg"), $"{{\"layouts\":[{{\"name\":\"ANSI\",\"media\":\"ANSI_A_(11.00_x_8.50_Inches)\",\"paperUnits\":\"Inches\"{text}," +
+                $"{{\"name\":\"ISO\",\"media\":\"ISO_full_bleed_A3_(297.00_x_420.00_MM)\"{text}]}}");
+            var both = PlotService.ScanDrawings(new PlotSettings2 { SourceFolder = mixed, OutputFolder = Path.Combine(_root, "out"), DeviceName = Pdf });
+            Assert.Equal(new[] { "279.4x215.9", "420x297" }, both.Select(x => $"{Math.Round(x.PaperW, 1)}x{Math.Round(x.PaperH, 1)}"));
         }
 
         [Fact]

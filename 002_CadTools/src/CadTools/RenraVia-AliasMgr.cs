@@ -301,7 +301,7 @@ namespace CadTools
                 [Strings.Ce()] = Strings.CF(), [Strings.Cf()] = Strings.CG(), [Strings.Cg()] = Strings.CH(), [Strings.Ch()] = Strings.CI(),
                 [Strings.Ci()] = Strings.CJ(), [Strings.Cj()] = Strings.CK(), [Strings.Ck()] = Strings.CL(), [Strings.Cl()] = Strings.CM(),
                 [Strings.Cm()] = Strings.CN(), [Strings.Cn()] = Strings.CO(), [Strings.Co()] = Strings.CP(), [Strings.Cp()] = Strings.CQ(),
-                [Strings.Cq()] = Strings.CR, [Strings.Cr()] = Strings.CS(), [Strings.Cs()] = Strings.CT(), [Strings.Ct()] = Strings.CU(),
+                [Strings.Cq()] = Strings.CR2(), [Strings.Cr()] = Strings.CS(), [Strings.Cs()] = Strings.CT(), [Strings.Ct()] = Strings.CU(),
                 [Strings.Cu()] = Strings.CV(), [Strings.Cv()] = Strings.CW(), [Strings.Cw()] = Strings.CX(), [Strings.Cx()] = Strings.CY(),
                 [Strings.Cy()] = Strings.CZ(), [Strings.Cz()] = Strings.cA(),
 

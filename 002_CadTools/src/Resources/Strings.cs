@@ -182,7 +182,6 @@ namespace Resources
         public static string CopyIncDonePrefix() => nameof(CopyIncDonePrefix);
         public static string CopyIncFailedPrefix() => nameof(CopyIncFailedPrefix);
         public static string CopyIncNoNumber() => nameof(CopyIncNoNumber);
-        public static string CopyIncNumberPattern() => nameof(CopyIncNumberPattern);
         public static string CopyIncPromptFirstPoint() => nameof(CopyIncPromptFirstPoint);
         public static string CopyIncPromptNextPoint() => nameof(CopyIncPromptNextPoint);
         public static string CopyIncPromptSourceText() => nameof(CopyIncPromptSourceText);
@@ -198,6 +197,7 @@ namespace Resources
         public static string Cq() => nameof(Cq);
         public static string cQ() => nameof(cQ);
         public static string cq() => nameof(cq);
+        public static string CR2() => nameof(CR2);
         public static string Cr() => nameof(Cr);
         public static string cR() => nameof(cR);
         public static string cr() => nameof(cr);
@@ -941,6 +941,7 @@ namespace Resources
         public static string Le() => nameof(Le);
         public static string lE() => nameof(lE);
         public static string le() => nameof(le);
+        public static string LF2() => nameof(LF2);
         public static string Lf() => nameof(Lf);
         public static string lF() => nameof(lF);
         public static string lf() => nameof(lf);
@@ -1224,7 +1225,6 @@ namespace Resources
         public static string Nu() => nameof(Nu);
         public static string nU() => nameof(nU);
         public static string nu() => nameof(nu);
-        public static string Num4() => nameof(Num4);
         public static string NV() => nameof(NV);
         public static string Nv() => nameof(Nv);
         public static string NW() => nameof(NW);
@@ -1257,7 +1257,6 @@ namespace Resources
         public static string PickPrompt() => nameof(PickPrompt);
         public static string PickRequireText() => nameof(PickRequireText);
         public static string PromptNewLine() => nameof(PromptNewLine);
-        public static string Pt() => nameof(Pt);
         public static string Qf() => nameof(Qf);
         public static string QI() => nameof(QI);
         public static string qS() => nameof(qS);
@@ -1481,7 +1480,6 @@ namespace Resources
         public static string vF() => nameof(vF);
         public static string VZ() => nameof(VZ);
         public static string Vz() => nameof(Vz);
-        public static string wT() => nameof(wT);
         public static string Ww() => nameof(Ww);
         public static string AC_CORE_DIR_PRIMARY => nameof(AC_CORE_DIR_PRIMARY);
         public static string AC_CORE_DIR_SECONDARY => nameof(AC_CORE_DIR_SECONDARY);
@@ -1494,16 +1492,12 @@ namespace Resources
         public static string CannotFindLayout => nameof(CannotFindLayout);
         public static string Colon => nameof(Colon);
         public static string CoordSep => nameof(CoordSep);
-        public static string CR => nameof(CR);
-        public static string CRLF => nameof(CRLF);
-        public static string CSV_QUOTE_PAIR => nameof(CSV_QUOTE_PAIR);
         public static string CustomScaleSep => nameof(CustomScaleSep);
         public static string DEFAULT_FILE_NAME => nameof(DEFAULT_FILE_NAME);
         public static string DefaultPdfName => nameof(DefaultPdfName);
         public static string Degrees => nameof(Degrees);
         public static string DevicesSheetsLog => nameof(DevicesSheetsLog);
         public static string DwgFilesFound => nameof(DwgFilesFound);
-        public static string EMPTY => nameof(EMPTY);
         public static string EnvKeyValueSep => nameof(EnvKeyValueSep);
         public static string EnvTextGetFailed => nameof(EnvTextGetFailed);
         public static string ErrAutoPlotNoSheets => nameof(ErrAutoPlotNoSheets);
@@ -1516,12 +1510,7 @@ namespace Resources
         public static string ErrPlotDevices => nameof(ErrPlotDevices);
         public static string ErrPlottersCollect => nameof(ErrPlottersCollect);
         public static string ErrStyleSheets => nameof(ErrStyleSheets);
-        public static string EXT_CSV => nameof(EXT_CSV);
         public static string FieldSep => nameof(FieldSep);
-        public static string FMT_COORD_EXPORT_STAMP => nameof(FMT_COORD_EXPORT_STAMP);
-        public static string FMT_R3 => nameof(FMT_R3);
-        public static string FMT_TXT_EXPORT_STAMP => nameof(FMT_TXT_EXPORT_STAMP);
-        public static string FORMULA_PREFIX_TEXT => nameof(FORMULA_PREFIX_TEXT);
         public static string InputDwgFiles => nameof(InputDwgFiles);
         public static string LabelCustomScale => nameof(LabelCustomScale);
         public static string LabelCustomScaleEnd => nameof(LabelCustomScaleEnd);
@@ -1551,7 +1540,6 @@ namespace Resources
         public static string LBL_REGION => nameof(LBL_REGION);
         public static string LBL_SPLINE => nameof(LBL_SPLINE);
         public static string LBL_TEXT => nameof(LBL_TEXT);
-        public static string LF => nameof(LF);
         public static string LineHeadEnvAfterApply => nameof(LineHeadEnvAfterApply);
         public static string LineHeadLayoutCfgInit => nameof(LineHeadLayoutCfgInit);
         public static string LineHeadValidated => nameof(LineHeadValidated);
@@ -1652,14 +1640,12 @@ namespace Resources
         public static string SourceLayoutName => nameof(SourceLayoutName);
         public static string SourceOwn => nameof(SourceOwn);
         public static string SourcePick => nameof(SourcePick);
-        public static string SPACE => nameof(SPACE);
         public static string SplitDemoteFailed => nameof(SplitDemoteFailed);
         public static string SplitFilesDemoted => nameof(SplitFilesDemoted);
         public static string SysVarFileDialog => nameof(SysVarFileDialog);
         public static string TempFolderPrefix => nameof(TempFolderPrefix);
         public static string TemplateRegex => nameof(TemplateRegex);
         public static string Times => nameof(Times);
-        public static string TXT_CSV_HEADER => nameof(TXT_CSV_HEADER);
         public static string TXT_EXPORT_FILE_PREFIX => nameof(TXT_EXPORT_FILE_PREFIX);
         public static string TXT_EXPORT_FILE_SUFFIX => nameof(TXT_EXPORT_FILE_SUFFIX);
         public static string TXT_TEXT_CSV_FILTER => nameof(TXT_TEXT_CSV_FILTER);
@@ -1689,7 +1675,7 @@ namespace Resources
         public static string Underscore => "_";
         public static string OrderFormat => "0000";
         public static string TempGuidFormat => "N";
-        public static string PaperSizeRegex => @"(\d+(?:\.\d+)?)[_ ]*[x×][_ ]*(\d+(?:\.\d+)?)";
+        public static string PaperSizeRegex => @"(\d+(?:\.\d+)?)[_ ]*[x×][_ ]*(\d+(?:\.\d+)?)[_ ]*mm";
         public static string sl() => @"(A\d)";
         public static string sm() => "0";
         public static string sy() => "0.########";
@@ -1717,5 +1703,19 @@ namespace Resources
         public static string TH() => "8:1";
         public static string Th() => "10:1";
         public static string TI() => "100:1";
+        public static string CR => "\r";
+        public static string LF => "\n";
+        public static string CRLF => "\r\n";
+        public static string SPACE => " ";
+        public static string EMPTY => "";
+        public static string FORMULA_PREFIX_TEXT => "\"";
+        public static string CSV_QUOTE_PAIR => "\"\"";
+        public static string TXT_CSV_HEADER => nameof(TXT_CSV_HEADER) + CRLF; // a placeholder header line, ended as each row is
+        public static string FMT_R3 => "0.###";
+        public static string EXT_CSV => ".csv";
+        public static string FMT_TXT_EXPORT_STAMP => "yyyyMMdd_HHmmss";
+        public static string CopyIncNumberPattern() => @"(\d+)(\D*)$";
+        public static string Num4() => "0.0000";
+        public static string Pt() => "0.###";
     }
 }
