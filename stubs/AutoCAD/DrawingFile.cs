@@ -2,7 +2,7 @@
 // normally .dwg so that searches for *.dwg find them). Read by Database.ReadDwgFile and
 // DocumentManager.Open. Every part is optional:
 // {
-//   "layers":  [ { "name": "TITLE", "color": 7, "locked": false } ],
+//   "layers":  [ { "name": "TITLE", "locked": false } ],
 //   "blocks":  [ { "name": "A3FRAME", "entities": [ ...entities... ] } ],
 //   "xrefs":   [ { "name": "base", "path": "base.dwg", "overlay": false, "unloaded": false } ],
 //   "model":   [ ...entities... ],
@@ -41,7 +41,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             db.Filename = Path.GetFullPath(path);
             foreach (var h in root.SelectTokens("$..handle")) db.Reserved.Add(Handle(h));
             foreach (var l in Items(root, "layers"))
-                db.Layers[(string)l["name"]] = new LayerInfo { Name = (string)l["name"], Color = (int?)l["color"] ?? 7, Locked = (bool?)l["locked"] ?? false };
+                db.Layers[(string)l["name"]] = new LayerInfo { Name = (string)l["name"], Locked = (bool?)l["locked"] ?? false };
             foreach (var b in Items(root, "blocks")) db.AddBlock((string)b["name"]);
             foreach (var x in Items(root, "xrefs"))
             {
