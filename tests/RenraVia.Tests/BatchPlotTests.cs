@@ -112,6 +112,19 @@ namespace RenraVia.Tests
         }
 
         [Fact]
+        public void Run_SingleModeKeepsSheetsThatShareADrawingNumber()
+        {
+            new Host(TextReader.Null, TextWriter.Null);
+            Directory.CreateDirectory(Path.Combine(_root, "src", "dup"));
+            Dwg(Path.Combine("dup", "x.dwg"), Sheet("S1", "A3", 420, 297, "A-01/1", true), Sheet("S2", "A3", 420, 297, "A-01/1", false));
+            var s = Settings();
+            s.SourceFolder = Path.Combine(_root, "src", "dup");
+            var r = PlotService.ExecutePlot(new PlotJob { Settings = s, Sheets = PlotService.ScanDrawings(s) });
+            Assert.Equal(2, r.Ok);
+            Assert.Equal(new[] { "A-01-1.pdf", "A-01-1_2.pdf" }, Directory.GetFiles(s.OutputFolder).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
+        }
+
+        [Fact]
         public void Diag_WritesReportForActiveDrawing()
         {
             var host = new Host(TextReader.Null, TextWriter.Null);

@@ -88,10 +88,10 @@ namespace CadTools
                     break;
                 }
 
-                // Each copy is the original selection moved by the distance from the previous
-                // click to this one, not from the first point. With base (0,0) and clicks at
-                // (10,0) then (25,0), the offsets are (10,0) and then (15,0).
-                var offset = targetResult.Value - basePoint;
+                // Each copy is the original selection moved by the distance from the first point
+                // to this click. With base (0,0) and clicks at (10,0) then (25,0), the offsets are
+                // (10,0) and then (25,0).
+                var offset = targetResult.Value - baseResult.Value;
 
                 try
                 {
@@ -128,6 +128,12 @@ namespace CadTools
                                 var copy = (Entity)source.Clone();
                                 copy.TransformBy(Matrix3d.Displacement(offset));
 
+                                // Copies always go to model space, whatever space the sources sit
+                                // in. The copy is added first, because attributes can only be
+                                // appended to a block reference that is in the database.
+                                modelSpace.AppendEntity(copy);
+                                tr.AddNewlyCreatedDBObject(copy, true);
+
                                 // BlockReference の場合、属性参照を含めて複製
                                 if (source is BlockReference sourceBlock)
                                 {
@@ -160,19 +166,14 @@ namespace CadTools
                                         }
                                     }
                                 }
-
-                                // Copies always go to model space, whatever space the sources sit
-                                // in.
-                                modelSpace.AppendEntity(copy);
-                                tr.AddNewlyCreatedDBObject(copy, true);
                             }
 
                             tr.Commit();
                         }
                     }
 
-                    // The count and the new base point advance only after a successful commit, so
-                    // a failed click leaves the base point where it was.
+                    // The count and the rubber band's base point advance only after a successful
+                    // commit, so a failed click leaves the base point where it was.
                     copyCount++;
                     basePoint = targetResult.Value; // 次区間の起点 = 今回クリック点（0ピッチ防止）
                     ed.WriteMessage($"{Resources.Strings.LineCopyDonePrefix()}{copyCount}{Resources.Strings.LineCopyDoneSuffix()}");

@@ -550,13 +550,15 @@ namespace Licensing
                             continue;
                         }
 
-                        // Every mode except single prefixes the order number. Without the prefix,
-                        // two sheets with the same SafeFileName write to one path.
+                        // Every mode except single prefixes the order number. In single mode a
+                        // name that an earlier sheet of this run already wrote gets _2, _3 and so on.
                         string outFile = Path.Combine(perFileDir,
                             outputMode != Strings.OutSingle
                                 ? sh.Order.ToString(Strings.OrderFormat) + Strings.Underscore
                                     + sh.SafeFileName + Strings.PdfExt
                                 : sh.SafeFileName + Strings.PdfExt);
+                        if (outputMode == Strings.OutSingle && result.ProducedFiles.Contains(outFile, StringComparer.OrdinalIgnoreCase))
+                            outFile = UniqueOutputPath(perFileDir, sh.SafeFileName);
 
                         // 대상 Layout 을 현재 Layout 으로 전환
                         try {
@@ -575,7 +577,7 @@ namespace Licensing
                         try {
                             // The plot runs on a copy passed as OverrideSettings, so the layout's
                             // own stored settings are not edited.
-                            var ps = new PlotSettings(target.ModelType);
+                            using var ps = new PlotSettings(target.ModelType);
                             ps.CopyFrom(target);
                             ApplySettings(ps, s, sh, log);
 

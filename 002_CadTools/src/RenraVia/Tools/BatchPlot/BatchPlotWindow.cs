@@ -56,7 +56,8 @@ public partial class BatchPlotWindow : Window
     private bool _loading = true;
 
     /// <summary>最近一次已弹窗显示过的打印结果，避免同一结果重复弹出。</summary>
-    private string _lastResultSeen = "";
+    // Activated fires before Loaded, so the saved value is read here and not only in Init.
+    private string _lastResultSeen = JobStorage.LoadResultSeen();
 
     /// <summary>窗口加载时的整体初始化：按保存的设置恢复表单，图纸列表从空开始。</summary>
     private void Init()
@@ -146,7 +147,9 @@ public partial class BatchPlotWindow : Window
             devices.AddRange(_env?.Devices ?? new List<string>());
             var prev = CmbDevice.SelectedItem as string;
             CmbDevice.ItemsSource = devices;
-            var dev = !string.IsNullOrWhiteSpace(_s.DeviceName) && devices.Contains(_s.DeviceName)
+            // An empty saved name is the keep-own entry.
+            var dev = string.IsNullOrWhiteSpace(_s.DeviceName) ? KeepOwn
+                : devices.Contains(_s.DeviceName)
                 ? _s.DeviceName
                 : prev != null && devices.Contains(prev)
                     ? prev
@@ -639,8 +642,9 @@ public partial class BatchPlotWindow : Window
             SetStatus("这次拖进来的不是文件夹或 dwg 文件。");
             return;
         }
-        CollectSettings();
-        JobStorage.SaveSettings(_s);
+        // The list as shown, edits included, is saved, because XN_BATCHPLOT_ADD adds to the saved job.
+        CommitGridEdits();
+        PersistList();
         JobStorage.SaveJson(JobStorage.DropPath, files);
         try { File.Delete(JobStorage.ScanStatePath); } catch { }
         _scanPending = true;
