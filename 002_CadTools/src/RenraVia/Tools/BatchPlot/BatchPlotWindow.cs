@@ -56,7 +56,7 @@ public partial class BatchPlotWindow : Window
     private bool _loading = true;
 
     /// <summary>最近一次已弹窗显示过的打印结果，避免同一结果重复弹出。</summary>
-    // Activated fires before Loaded, so the saved value is read here and not only in Init.
+    // Read when the window is made, because Activated fires before Loaded (Init).
     private string _lastResultSeen = JobStorage.LoadResultSeen();
 
     /// <summary>窗口加载时的整体初始化：按保存的设置恢复表单，图纸列表从空开始。</summary>
@@ -64,7 +64,6 @@ public partial class BatchPlotWindow : Window
     {
         _loading = true;
         _s = JobStorage.LoadSettings();
-        _lastResultSeen = JobStorage.LoadResultSeen();
         if (string.IsNullOrWhiteSpace(_s.OutputFolder))
             _s.OutputFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "批量打印");
 
