@@ -325,7 +325,7 @@ namespace AlriZo
 
             // The timer is stopped before ClearContent nulls the page controls, and restarted at
             // the end once the new controls exist.
-            StopCadWarning();
+            StopCadTimer();
             ClearContent();
             _busy = false;
             // Detection runs again on every rebuild, so the list reflects changes made by an
@@ -592,7 +592,7 @@ namespace AlriZo
             _primary.Enabled = true;
         }
 
-        private void StopCadWarning()
+        private void StopCadTimer()
         {
             if (_cadTimer != null)
             {
@@ -694,7 +694,7 @@ namespace AlriZo
         /// </summary>
         private void ShowProgressPage()
         {
-            StopCadWarning();
+            StopCadTimer();
             ClearContent();
             int w = ContentWidth;
 
@@ -821,7 +821,7 @@ namespace AlriZo
 
         private void ShowSuccessPage(InstallResult result)
         {
-            StopCadWarning();
+            StopCadTimer();
             ClearContent();
             int w = ContentWidth;
 
@@ -932,7 +932,7 @@ namespace AlriZo
         /// </summary>
         private void ShowErrorPage(string message, string details)
         {
-            StopCadWarning();
+            StopCadTimer();
             ClearContent();
             int w = ContentWidth;
 
@@ -1096,7 +1096,7 @@ namespace AlriZo
                     "宋老板工具箱", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            StopCadWarning();
+            StopCadTimer();
         }
     }
 }
