@@ -853,10 +853,10 @@ namespace AlriZo
                 // List each detected year once, in ascending order.
                 HashSet<int> years = new HashSet<int>();
                 foreach (CadTarget t in _targets) years.Add(t.Year);
-                List<int> yl = new List<int>(years);
-                yl.Sort();
+                List<int> sortedYears = new List<int>(years);
+                sortedYears.Sort();
                 List<string> parts = new List<string>();
-                foreach (int y in yl) parts.Add(y.ToString());
+                foreach (int y in sortedYears) parts.Add(y.ToString());
 
                 configured = "AutoCAD " + string.Join(" / ", parts.ToArray());
                 // The count suffix appears only when there is more than one target, even if they
