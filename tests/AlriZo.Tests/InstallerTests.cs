@@ -6,14 +6,15 @@ using System.Security.Cryptography;
 using Microsoft.Win32;
 using Xunit;
 
-// The install jobs share the uninstall entry, the uninstaller copy and the licence path.
+// Installs and uninstalls share the uninstall entry, the uninstaller copy and the licence path.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AlriZo.Tests
 {
     /// <summary>
-    /// Runs the jobs through InstallEngine the way the forms join it. test.runsettings points HOME at
-    /// /tmp/alrizo-tests/home, so Mono's registry and the app folders used here are scratch ones.
+    /// Runs installs and uninstalls through InstallEngine the way the forms call it.
+    /// test.runsettings points HOME at /tmp/alrizo-tests/home, so Mono's registry and the app
+    /// folders used here are scratch ones.
     /// </summary>
     public sealed class InstallerTests : IDisposable
     {
