@@ -13,11 +13,11 @@ internal static  class JsonHelper{
 		DateParseHandling=DateParseHandling.None,
 		MissingMemberHandling=MissingMemberHandling.Ignore
 	};
-	public static string Serialize<T>(T aa){
-		return JsonConvert.SerializeObject(aa,Settings);
+	public static string Serialize<T>(T value){
+		return JsonConvert.SerializeObject(value,Settings);
 	}
-	public static T Deserialize<T>(string aa) where T:class{
-		return JsonConvert.DeserializeObject<T>(aa,Settings);
+	public static T Deserialize<T>(string json) where T:class{
+		return JsonConvert.DeserializeObject<T>(json,Settings);
 	}
 
 }
