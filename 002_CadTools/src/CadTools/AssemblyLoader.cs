@@ -35,13 +35,13 @@ namespace CadTools
                 if (!string.Equals(name.Name, Strings.VECTORIZE_AI, StringComparison.OrdinalIgnoreCase))
                     return null;
 
-                string path = FindIn();
+                string path = FindVectorizerPath();
                 return path == null ? null : Assembly.LoadFrom(path);
             }
             catch { return null; }
         }
 
-        private static string FindIn()
+        private static string FindVectorizerPath()
         {
             // The cached path is used only while the file still exists. Otherwise the search runs
             // again.
