@@ -190,8 +190,6 @@ namespace CadTools
         // ==================== 支持文件查找 ====================
         public static string FindSupportFile()
         {
-            string appData, key;
-
             // 1) ACAD 搜索路径
             try
             {
@@ -214,8 +212,8 @@ namespace CadTools
             catch { }
 
             // 2) 用户 AppData 下按版本目录查找
-            appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            key = DetectKey();
+            var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            var key = DetectKey();
             // The fallback runs only when the CAD version maps to a known folder.
             if (key != null)
             {
