@@ -40,8 +40,8 @@ public static class LayoutExtractor
     {
         List<LayoutInfo> list = new List<LayoutInfo>();
         using Autodesk.AutoCAD.DatabaseServices.Transaction transaction = database.TransactionManager.StartTransaction();
-        Autodesk.AutoCAD.DatabaseServices.DBDictionary dBDictionary = (Autodesk.AutoCAD.DatabaseServices.DBDictionary)transaction.GetObject(database.LayoutDictionaryId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
-        foreach (Autodesk.AutoCAD.DatabaseServices.DBDictionaryEntry item in dBDictionary)
+        Autodesk.AutoCAD.DatabaseServices.DBDictionary layoutDict = (Autodesk.AutoCAD.DatabaseServices.DBDictionary)transaction.GetObject(database.LayoutDictionaryId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
+        foreach (Autodesk.AutoCAD.DatabaseServices.DBDictionaryEntry item in layoutDict)
         {
             Autodesk.AutoCAD.DatabaseServices.Layout layout = (Autodesk.AutoCAD.DatabaseServices.Layout)transaction.GetObject(item.Value, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
             LayoutInfo info = new LayoutInfo
@@ -116,11 +116,11 @@ public static class LayoutExtractor
             {
                 continue;
             }
-            if (entity is Autodesk.AutoCAD.DatabaseServices.DBText dBText)
+            if (entity is Autodesk.AutoCAD.DatabaseServices.DBText dbText)
             {
                 // AttributeReference derives from DBText, so attributes met directly as entities
                 // are flagged here too.
-                AddText(info, dBText.TextString, dBText.Layer, dBText.Position.TransformBy(xform), dBText is Autodesk.AutoCAD.DatabaseServices.AttributeReference);
+                AddText(info, dbText.TextString, dbText.Layer, dbText.Position.TransformBy(xform), dbText is Autodesk.AutoCAD.DatabaseServices.AttributeReference);
             }
             else if (entity is Autodesk.AutoCAD.DatabaseServices.MText mText)
             {
@@ -364,13 +364,13 @@ public static class LayoutExtractor
         }
         TextItem best = null;
         double bestScore = double.MinValue;
-        foreach (TextItem text2 in info.Texts)
+        foreach (TextItem candidate in info.Texts)
         {
-            double score = ScoreText(text2, info, set);
+            double score = ScoreText(candidate, info, set);
             if (score > bestScore)
             {
                 bestScore = score;
-                best = text2;
+                best = candidate;
             }
         }
         // A best score below 40 returns the default string rather than a weak candidate.
