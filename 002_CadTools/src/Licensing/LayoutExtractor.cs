@@ -250,9 +250,9 @@ public static class LayoutExtractor
         List<BlockItem> named = sized.Where(b => FrameNameRe.IsMatch(b.Name)).ToList();
         if (named.Count > 0)
         {
-            return named.OrderByDescending((BlockItem b) => b.Area).First();
+            return named.OrderByDescending(b => b.Area).First();
         }
-        return sized.OrderByDescending((BlockItem b) => b.Area).First();
+        return sized.OrderByDescending(b => b.Area).First();
     }
 
     /// <summary>

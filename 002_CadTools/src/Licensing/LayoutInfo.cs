@@ -41,12 +41,11 @@ public sealed class LayoutInfo
             BlockItem frame = Frame;
             if (frame == null || !frame.HasSize)
             {
-                BlockItem fallback = Frame;
-                if (fallback == null)
+                if (frame == null)
                 {
                     return (OriginX: 0.0, OriginY: 0.0);
                 }
-                return (OriginX: fallback.InsX, OriginY: fallback.InsY);
+                return (OriginX: frame.InsX, OriginY: frame.InsY);
             }
             return (OriginX: frame.MinX, OriginY: frame.MinY);
         }
