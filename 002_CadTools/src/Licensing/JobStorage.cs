@@ -45,9 +45,9 @@ namespace Licensing
         /// <summary>
         /// Failures are logged, never thrown.
         /// </summary>
-        public static void SaveResultSeen(string timestamp)
+        public static void SaveResultSeen(string content)
         {
-            try { System.IO.Directory.CreateDirectory(ConfigDir); System.IO.File.WriteAllText(ResultSeenPath, timestamp); }
+            try { System.IO.Directory.CreateDirectory(ConfigDir); System.IO.File.WriteAllText(ResultSeenPath, content); }
             catch (System.Exception e) { WindowLauncher.WriteLog(Resources.Strings.TP() + e.Message); }
         }
 
