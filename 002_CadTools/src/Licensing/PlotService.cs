@@ -865,7 +865,7 @@ namespace Licensing
                 foreach (var f in files)
                     if (File.Exists(f)) {
                         var dst = UniqueOutputPath(outFolder,
-                            StripUnderline(Path.GetFileNameWithoutExtension(f)));
+                            StripOrderPrefix(Path.GetFileNameWithoutExtension(f)));
                         File.Move(f, dst);
                         kept.Add(dst);
                     }
@@ -890,7 +890,7 @@ namespace Licensing
         }
 
         /// <summary>파일명 앞의 <c>NNNN_</c> 순번 접두를 걷어 돌려준다.</summary>
-        static string StripUnderline(string name) {
+        static string StripOrderPrefix(string name) {
             // The length check runs first, so name[4] is always in range. For example,
             // "0003_Sheet1" gives "Sheet1", while "0003_" and "ab12_x" come back unchanged.
             if (name.Length <= 5 || name[4] != '_' || !name.Take(4).All(char.IsDigit))
