@@ -425,8 +425,8 @@ namespace Licensing
                         if (doc is null) {
                             result.Errors.Add(Strings.ErrCannotFindFileRow
                                 + grp.Key);
-                            // The finally block still runs here, but closeWhenDone is false, so
-                            // nothing is closed.
+                            // The finally block still runs here, but with no document nothing
+                            // is closed.
                             continue;
                         }
 
