@@ -77,8 +77,7 @@ public class BatchPlotCommands
 
         Action<int> writeProgress = index =>
         {
-            string text = Strings.ScanProgressPrefix() + index + Strings.ScanProgressTail();
-            writeState(text, index);
+            writeState(Strings.ScanProgressPrefix() + index + Strings.ScanProgressTail(), index);
         };
 
         try
