@@ -259,16 +259,16 @@ public class BatchPlotCommands
 
         try
         {
-            PlotJob result = JobStorage.LoadJob()
+            PlotJob job = JobStorage.LoadJob()
                 ?? throw new InvalidOperationException(Strings.ErrBatchNoJson());
             RunProgress r;
             try
             {
-                if (ed != null) ed.WriteMessage(Strings.BatchRunningPrompt() + result.Sheets.Count + Strings.BatchRunningResultTail() + result.Settings.OutputFolder);
+                if (ed != null) ed.WriteMessage(Strings.BatchRunningPrompt() + job.Sheets.Count + Strings.BatchRunningResultTail() + job.Settings.OutputFolder);
             }
             catch { }
 
-            r = PlotService.ExecutePlot(result, s =>
+            r = PlotService.ExecutePlot(job, s =>
             {
                 WindowLauncher.WriteLog(Strings.RunLogPrefix() + s);
                 try { ed?.WriteMessage(Strings.PromptNewLine() + s); } catch { }
@@ -277,7 +277,7 @@ public class BatchPlotCommands
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.AppendLine(Strings.ResultLogHeader() + DateTime.Now.ToString(Strings.FmtDateTimeSec()));
             sb.AppendLine(Strings.BatchTotalFmt() + r.SheetCount + Strings.BatchOkFmt() + r.Ok + Strings.BatchErrFmt() + r.Errors.Count);
-            sb.AppendLine(Strings.ResultOutputFolder() + result.Settings.OutputFolder);
+            sb.AppendLine(Strings.ResultOutputFolder() + job.Settings.OutputFolder);
             sb.AppendLine();
             sb.AppendLine(Strings.ResultProducedFiles());
             foreach (string fn in r.ProducedFiles) sb.AppendLine(Strings.ResultProducedLine() + fn);
@@ -293,9 +293,9 @@ public class BatchPlotCommands
             if (ed != null) ed.WriteMessage(Strings.BatchDoneFmt() + r.Ok + Strings.Separator() + r.SheetCount + Strings.BatchFilesDashed());
             if (r.Errors.Count > 0 && ed != null) ed.WriteMessage(Strings.BatchErrorsFmt() + r.Errors.Count + Strings.BatchErrTail());
 
-            if (result.Settings.OpenFolderAfter)
+            if (job.Settings.OpenFolderAfter)
             {
-                OpenFolder(result.Settings.OutputFolder);
+                OpenFolder(job.Settings.OutputFolder);
             }
         }
         catch (System.Exception ex)
