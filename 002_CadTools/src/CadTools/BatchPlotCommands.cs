@@ -261,14 +261,13 @@ public class BatchPlotCommands
         {
             PlotJob job = JobStorage.LoadJob()
                 ?? throw new InvalidOperationException(Strings.ErrBatchNoJson());
-            RunProgress r;
             try
             {
                 if (ed != null) ed.WriteMessage(Strings.BatchRunningPrompt() + job.Sheets.Count + Strings.BatchRunningResultTail() + job.Settings.OutputFolder);
             }
             catch { }
 
-            r = PlotService.ExecutePlot(job, s =>
+            RunProgress r = PlotService.ExecutePlot(job, s =>
             {
                 WindowLauncher.WriteLog(Strings.RunLogPrefix() + s);
                 try { ed?.WriteMessage(Strings.PromptNewLine() + s); } catch { }
