@@ -397,21 +397,21 @@ public class BatchPlotCommands
                 }
                 // Looks up the frame by layout name, ignoring case. Without a detected frame there
                 // is no origin to measure from, so nothing is saved.
-                LayoutInfo? bref = LayoutExtractor.ExtractLayouts(db).FirstOrDefault(x =>
+                LayoutInfo? pickedLayout = LayoutExtractor.ExtractLayouts(db).FirstOrDefault(x =>
                     x.Name.Equals(layoutName, StringComparison.OrdinalIgnoreCase));
-                if (bref?.Frame == null)
+                if (pickedLayout?.Frame == null)
                 {
                     ed.WriteMessage(Strings.PickNoFrame());
                     return;
                 }
-                (double frameX, double frameY) = bref.Origin;
+                (double frameX, double frameY) = pickedLayout.Origin;
                 settings.PickedOffsetX = offsetX - frameX;
                 settings.PickedOffsetY = offsetY - frameY;
-                settings.PickedBlockName = bref.Frame.Name;
+                settings.PickedBlockName = pickedLayout.Frame.Name;
                 settings.PickedLayer = textLayer;
                 JobStorage.SaveSettings(settings);
 
-                ed.WriteMessage(Strings.PickFound() + layoutName + Strings.PickMsgBlockEq() + bref.Frame.Name + Strings.PickMsgTail());
+                ed.WriteMessage(Strings.PickFound() + layoutName + Strings.PickMsgBlockEq() + pickedLayout.Frame.Name + Strings.PickMsgTail());
                 ed.WriteMessage(Strings.PickMsgTextEq() + text + Strings.PickMsgDot() + settings.PickedOffsetX.ToString(Strings.Num4()) + Strings.PickMsgYEq() + settings.PickedOffsetY.ToString(Strings.Num4()) + Strings.PickMsgLayerEq() + textLayer);
                 ed.WriteMessage(Strings.PickMsgConfirm());
 
