@@ -389,7 +389,7 @@ public class BatchPlotCommands
                         return;
                 }
 
-                layoutName = TryFindLayoutNameForBlock(db, tr, ent);
+                layoutName = TryFindLayoutName(db, tr, ent);
                 if (layoutName == null)
                 {
                     ed.WriteMessage(Strings.PickNoLayout());
@@ -436,7 +436,7 @@ public class BatchPlotCommands
         }
     }
 
-    private static string? TryFindLayoutNameForBlock(Database db, Transaction tr, Entity template)
+    private static string? TryFindLayoutName(Database db, Transaction tr, Entity entity)
     {
         DBDictionary layouts = (DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead);
         // Maps each layout's block table record to its layout name, so an owner id can be looked
@@ -447,7 +447,7 @@ public class BatchPlotCommands
             Layout layout = (Layout)tr.GetObject(de.Value, OpenMode.ForRead);
             btrToLayout[layout.BlockTableRecordId] = layout.LayoutName;
         }
-        Entity? cur = template;
+        Entity? cur = entity;
         // Walks up the owner chain at most 6 steps. Text placed directly in a layout matches on
         // the first step. An attribute matches on the second, through its block reference. The
         // walk stops early once the owner is not an Entity, such as a block table record that
