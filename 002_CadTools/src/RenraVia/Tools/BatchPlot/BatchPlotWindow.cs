@@ -221,7 +221,7 @@ public partial class BatchPlotWindow : Window
         {
             var st = JobStorage.LoadJson<BatchResult>(JobStorage.ScanStatePath);
             if (st == null) return;
-            SetStatus(st.State == "running" ? st.Message : st.Message);
+            SetStatus(st.Message);
             if (st.State == "running") return;
             _scanPending = false;
             if (st.State == "fail") { MessageBox.Show(this, "扫描失败：" + st.Message, "XN 批量布局打印", MessageBoxButton.OK, MessageBoxImage.Error); return; }
