@@ -270,9 +270,9 @@ public partial class BatchPlotWindow : Window
         _s.ScaleMode = PaperHelpers.ScaleFromDisplay(CmbScale.SelectedItem as string);
         _s.ScaleMm = ParseScaleNumber(TxtScaleMm.Text);
         _s.ScaleUnits = ParseScaleNumber(TxtScaleUnits.Text);
-        var popup = (CmbScale.Text ?? "").Trim();       // 组合框可编辑：可直接输入 1:12.5 这类比例
-        if (popup.Length > 0 && !PaperHelpers.IsKnownDropdownItem(popup) && PaperHelpers.TryParseRatio(popup, out var pm, out var pu))
-        { _s.ScaleMode = PaperHelpers.ScaleFromDisplay(JobStorage.ScaleCustom); _s.ScaleMm = pm; _s.ScaleUnits = pu; }
+        var typed = (CmbScale.Text ?? "").Trim();       // 组合框可编辑：可直接输入 1:12.5 这类比例
+        if (typed.Length > 0 && !PaperHelpers.IsKnownDropdownItem(typed) && PaperHelpers.TryParseRatio(typed, out var mm, out var units))
+        { _s.ScaleMode = PaperHelpers.ScaleFromDisplay(JobStorage.ScaleCustom); _s.ScaleMm = mm; _s.ScaleUnits = units; }
         _s.ScaleLineweights = LineweightOptions.ToggleFromDisplay(CmbScaleLW.SelectedItem as string);
         _s.Centered = ChkCenter.IsChecked == true;
         _s.OutputMode = CurrentOutputMode();
