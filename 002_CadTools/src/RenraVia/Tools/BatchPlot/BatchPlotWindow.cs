@@ -491,14 +491,14 @@ public partial class BatchPlotWindow : Window
     private void AssignBands()
     {
         int band = 0;
-        string? lastNo = null;
+        string? lastPath = null;
         foreach (var r in _sheets)
         {
-            var same = lastNo != null && string.Equals(lastNo, r.DwgPath, StringComparison.OrdinalIgnoreCase);
-            if (lastNo != null && !same) band ^= 1;
+            var same = lastPath != null && string.Equals(lastPath, r.DwgPath, StringComparison.OrdinalIgnoreCase);
+            if (lastPath != null && !same) band ^= 1;
             r.Band = band;
             r.IsGroupStart = !same;
-            lastNo = r.DwgPath;
+            lastPath = r.DwgPath;
         }
     }
 
