@@ -77,8 +77,7 @@ public class BatchPlotCommands
 
         Action<int> writeProgress = index =>
         {
-            string text = Strings.ScanProgressPrefix() + index + Strings.ScanProgressTail();
-            writeState(text, index);
+            writeState(Strings.ScanProgressPrefix() + index + Strings.ScanProgressTail(), index);
         };
 
         try
@@ -260,16 +259,15 @@ public class BatchPlotCommands
 
         try
         {
-            PlotJob result = JobStorage.LoadJob()
+            PlotJob job = JobStorage.LoadJob()
                 ?? throw new InvalidOperationException(Strings.ErrBatchNoJson());
-            RunProgress r;
             try
             {
-                if (ed != null) ed.WriteMessage(Strings.BatchRunningPrompt() + result.Sheets.Count + Strings.BatchRunningResultTail() + result.Settings.OutputFolder);
+                if (ed != null) ed.WriteMessage(Strings.BatchRunningPrompt() + job.Sheets.Count + Strings.BatchRunningResultTail() + job.Settings.OutputFolder);
             }
             catch { }
 
-            r = PlotService.ExecutePlot(result, s =>
+            RunProgress r = PlotService.ExecutePlot(job, s =>
             {
                 WindowLauncher.WriteLog(Strings.RunLogPrefix() + s);
                 try { ed?.WriteMessage(Strings.PromptNewLine() + s); } catch { }
@@ -278,7 +276,7 @@ public class BatchPlotCommands
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.AppendLine(Strings.ResultLogHeader() + DateTime.Now.ToString(Strings.FmtDateTimeSec()));
             sb.AppendLine(Strings.BatchTotalFmt() + r.SheetCount + Strings.BatchOkFmt() + r.Ok + Strings.BatchErrFmt() + r.Errors.Count);
-            sb.AppendLine(Strings.ResultOutputFolder() + result.Settings.OutputFolder);
+            sb.AppendLine(Strings.ResultOutputFolder() + job.Settings.OutputFolder);
             sb.AppendLine();
             sb.AppendLine(Strings.ResultProducedFiles());
             foreach (string fn in r.ProducedFiles) sb.AppendLine(Strings.ResultProducedLine() + fn);
@@ -294,9 +292,9 @@ public class BatchPlotCommands
             if (ed != null) ed.WriteMessage(Strings.BatchDoneFmt() + r.Ok + Strings.Separator() + r.SheetCount + Strings.BatchFilesDashed());
             if (r.Errors.Count > 0 && ed != null) ed.WriteMessage(Strings.BatchErrorsFmt() + r.Errors.Count + Strings.BatchErrTail());
 
-            if (result.Settings.OpenFolderAfter)
+            if (job.Settings.OpenFolderAfter)
             {
-                OpenFolder(result.Settings.OutputFolder);
+                OpenFolder(job.Settings.OutputFolder);
             }
         }
         catch (System.Exception ex)
@@ -391,7 +389,7 @@ public class BatchPlotCommands
                         return;
                 }
 
-                layoutName = TryFindLayoutNameForBlock(db, tr, ent);
+                layoutName = TryFindLayoutName(db, tr, ent);
                 if (layoutName == null)
                 {
                     ed.WriteMessage(Strings.PickNoLayout());
@@ -399,21 +397,21 @@ public class BatchPlotCommands
                 }
                 // Looks up the frame by layout name, ignoring case. Without a detected frame there
                 // is no origin to measure from, so nothing is saved.
-                LayoutInfo? bref = LayoutExtractor.ExtractLayouts(db).FirstOrDefault(x =>
+                LayoutInfo? pickedLayout = LayoutExtractor.ExtractLayouts(db).FirstOrDefault(x =>
                     x.Name.Equals(layoutName, StringComparison.OrdinalIgnoreCase));
-                if (bref?.Frame == null)
+                if (pickedLayout?.Frame == null)
                 {
                     ed.WriteMessage(Strings.PickNoFrame());
                     return;
                 }
-                (double frameX, double frameY) = bref.Origin;
+                (double frameX, double frameY) = pickedLayout.Origin;
                 settings.PickedOffsetX = offsetX - frameX;
                 settings.PickedOffsetY = offsetY - frameY;
-                settings.PickedBlockName = bref.Frame.Name;
+                settings.PickedBlockName = pickedLayout.Frame.Name;
                 settings.PickedLayer = textLayer;
                 JobStorage.SaveSettings(settings);
 
-                ed.WriteMessage(Strings.PickFound() + layoutName + Strings.PickMsgBlockEq() + bref.Frame.Name + Strings.PickMsgTail());
+                ed.WriteMessage(Strings.PickFound() + layoutName + Strings.PickMsgBlockEq() + pickedLayout.Frame.Name + Strings.PickMsgTail());
                 ed.WriteMessage(Strings.PickMsgTextEq() + text + Strings.PickMsgDot() + settings.PickedOffsetX.ToString(Strings.Num4()) + Strings.PickMsgYEq() + settings.PickedOffsetY.ToString(Strings.Num4()) + Strings.PickMsgLayerEq() + textLayer);
                 ed.WriteMessage(Strings.PickMsgConfirm());
 
@@ -438,7 +436,7 @@ public class BatchPlotCommands
         }
     }
 
-    private static string? TryFindLayoutNameForBlock(Database db, Transaction tr, Entity template)
+    private static string? TryFindLayoutName(Database db, Transaction tr, Entity entity)
     {
         DBDictionary layouts = (DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead);
         // Maps each layout's block table record to its layout name, so an owner id can be looked
@@ -449,7 +447,7 @@ public class BatchPlotCommands
             Layout layout = (Layout)tr.GetObject(de.Value, OpenMode.ForRead);
             btrToLayout[layout.BlockTableRecordId] = layout.LayoutName;
         }
-        Entity? cur = template;
+        Entity? cur = entity;
         // Walks up the owner chain at most 6 steps. Text placed directly in a layout matches on
         // the first step. An attribute matches on the second, through its block reference. The
         // walk stops early once the owner is not an Entity, such as a block table record that

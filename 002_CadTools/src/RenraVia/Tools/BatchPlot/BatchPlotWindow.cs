@@ -221,7 +221,7 @@ public partial class BatchPlotWindow : Window
         {
             var st = JobStorage.LoadJson<BatchResult>(JobStorage.ScanStatePath);
             if (st == null) return;
-            SetStatus(st.State == "running" ? st.Message : st.Message);
+            SetStatus(st.Message);
             if (st.State == "running") return;
             _scanPending = false;
             if (st.State == "fail") { MessageBox.Show(this, "扫描失败：" + st.Message, "XN 批量布局打印", MessageBoxButton.OK, MessageBoxImage.Error); return; }
@@ -270,9 +270,9 @@ public partial class BatchPlotWindow : Window
         _s.ScaleMode = PaperHelpers.ScaleFromDisplay(CmbScale.SelectedItem as string);
         _s.ScaleMm = ParseScaleNumber(TxtScaleMm.Text);
         _s.ScaleUnits = ParseScaleNumber(TxtScaleUnits.Text);
-        var popup = (CmbScale.Text ?? "").Trim();       // 组合框可编辑：可直接输入 1:12.5 这类比例
-        if (popup.Length > 0 && !PaperHelpers.IsKnownDropdownItem(popup) && PaperHelpers.TryParseRatio(popup, out var pm, out var pu))
-        { _s.ScaleMode = PaperHelpers.ScaleFromDisplay(JobStorage.ScaleCustom); _s.ScaleMm = pm; _s.ScaleUnits = pu; }
+        var typed = (CmbScale.Text ?? "").Trim();       // 组合框可编辑：可直接输入 1:12.5 这类比例
+        if (typed.Length > 0 && !PaperHelpers.IsKnownDropdownItem(typed) && PaperHelpers.TryParseRatio(typed, out var mm, out var units))
+        { _s.ScaleMode = PaperHelpers.ScaleFromDisplay(JobStorage.ScaleCustom); _s.ScaleMm = mm; _s.ScaleUnits = units; }
         _s.ScaleLineweights = LineweightOptions.ToggleFromDisplay(CmbScaleLW.SelectedItem as string);
         _s.Centered = ChkCenter.IsChecked == true;
         _s.OutputMode = CurrentOutputMode();
@@ -491,14 +491,14 @@ public partial class BatchPlotWindow : Window
     private void AssignBands()
     {
         int band = 0;
-        string? lastNo = null;
+        string? lastPath = null;
         foreach (var r in _sheets)
         {
-            var same = lastNo != null && string.Equals(lastNo, r.DwgPath, StringComparison.OrdinalIgnoreCase);
-            if (lastNo != null && !same) band ^= 1;
+            var same = lastPath != null && string.Equals(lastPath, r.DwgPath, StringComparison.OrdinalIgnoreCase);
+            if (lastPath != null && !same) band ^= 1;
             r.Band = band;
             r.IsGroupStart = !same;
-            lastNo = r.DwgPath;
+            lastPath = r.DwgPath;
         }
     }
 
