@@ -1,26 +1,5 @@
-using System;
-using System.Diagnostics;
-using System.Windows;
-using Acap = Autodesk.AutoCAD.ApplicationServices;
-using Ac = Autodesk.AutoCAD.ApplicationServices.Application;
-using Accolor = Autodesk.AutoCAD.Colors;
-using Acdb = Autodesk.AutoCAD.DatabaseServices;
-using Acgeo = Autodesk.AutoCAD.Geometry;
-using Acgs = Autodesk.AutoCAD.GraphicsSystem;
-using Acmath = Autodesk.AutoCAD.Geometry;
 using Acrx = Autodesk.AutoCAD.Runtime;
-using Acmenu = Autodesk.AutoCAD.Windows.MenuItem;
-using Actry = Autodesk.AutoCAD.EditorInput;
-using Adsk = Autodesk;
-using Aep = Autodesk.AutoCAD.EditorInput.PromptEntityResult;
-using Apl = Autodesk.AutoCAD.PlottingServices;
-using Mg = Autodesk.AutoCAD.EditorInput;
-using Mp = Autodesk.AutoCAD.Colors.ColorMethod;
-using Mpoint = Autodesk.AutoCAD.Geometry.Point3d;
-using Mpw = Autodesk.AutoCAD.Geometry.Point2d;
 using Resources;
-using Point3d = Autodesk.AutoCAD.Geometry.Point3d;
-using Point2d = Autodesk.AutoCAD.Geometry.Point2d;
 
 namespace CadTools
 {
