@@ -86,7 +86,7 @@ namespace CadTools
         }
 
         [CommandMethod("XN_HKTEST")]
-        public void MainWorkflow()
+        public void ShowHotkeyTest()
         {
             WindowLauncher.WriteLog(Resources.Strings.HotkeyTestCommand());
             if (AppInfo.RequireAutoCad())
