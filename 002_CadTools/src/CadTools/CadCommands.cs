@@ -1,4 +1,3 @@
-using System.Windows;
 using Autodesk.AutoCAD.Runtime;
 using Licensing;
 
@@ -80,7 +79,7 @@ namespace CadTools
             if (AppInfo.RequireAutoCad())
             {
                 RenraVia.PanelUi.Load();
-                SettingsWindow.Show((Window)null);
+                SettingsWindow.Show(null);
             }
             return;
         }
