@@ -12,7 +12,6 @@ namespace CadTools
         static CadCommands()
         {
             AssemblyLoader.Install();
-            return;
         }
 
         /// <summary>
@@ -25,7 +24,6 @@ namespace CadTools
             {
                 WindowLauncher.ShowMainWindow();
             }
-            return;
         }
 
         [CommandMethod("XNTOOL")]
@@ -35,7 +33,6 @@ namespace CadTools
             {
                 WindowLauncher.ShowMainWindow();
             }
-            return;
         }
 
         [CommandMethod("XNGUI")]
@@ -45,7 +42,6 @@ namespace CadTools
             {
                 WindowLauncher.ShowMainWindow();
             }
-            return;
         }
 
         /// <summary>
@@ -56,7 +52,6 @@ namespace CadTools
         {
             WindowLauncher.WriteLog(Resources.Strings.LicenseCommand());
             AppRuntime.ShowLicenseDialog();
-            return;
         }
 
         [CommandMethod("XN_PANELCFG")]
@@ -69,7 +64,6 @@ namespace CadTools
             {
                 RenraVia.PanelConfig.ExportInteractive(null);
             }
-            return;
         }
 
         [CommandMethod("XN_PANELSETTINGS")]
@@ -81,7 +75,6 @@ namespace CadTools
                 RenraVia.PanelUi.Load();
                 SettingsWindow.Show(null);
             }
-            return;
         }
 
         [CommandMethod("XN_HKTEST")]
@@ -92,7 +85,6 @@ namespace CadTools
             {
                 WindowLauncher.ShowHotkeyWindow();
             }
-            return;
         }
     }
 }
