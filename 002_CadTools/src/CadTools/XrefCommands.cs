@@ -69,7 +69,7 @@ namespace CadTools {
 
             // ---------- 2. build the recursive reference graph ----------
             var nodes = new Dictionary<string, XrefNode>();
-            var queue = new List<XrefEdge>();
+            var allEdges = new List<XrefEdge>();
             bool truncated = false;
 
             try {
@@ -83,7 +83,7 @@ namespace CadTools {
                 // in-memory state counts. IsRoot marks these edges so the nested pass at step 3
                 // can tell them apart.
                 root.Edges.AddRange(ScanRefs(db, rootFull, rootDir, true));
-                queue.AddRange(root.Edges);
+                allEdges.AddRange(root.Edges);
 
                 // Breadth-first walk over the files. A node is registered before it is scanned, so
                 // a file reached through several hosts or through a loop is read only once. The
@@ -111,7 +111,7 @@ namespace CadTools {
                         // error text. The walk goes on, and the tree marks that file.
                         try {
                             fn.Edges.AddRange(ScanRefs(e.TargetPath));
-                            queue.AddRange(fn.Edges);
+                            allEdges.AddRange(fn.Edges);
                         } catch (System.Exception ex) {
                             fn.ReadError = ex.Message;
                         }
@@ -120,7 +120,7 @@ namespace CadTools {
                 }
 
                 // mark edges that point to a file we could not locate
-                foreach (XrefEdge e in queue) {
+                foreach (XrefEdge e in allEdges) {
                     if (!e.Missing)
                         continue;
                     if (!nodes.ContainsKey(e.TargetKey)) {
@@ -148,17 +148,17 @@ namespace CadTools {
             // Second pass: collect the files the root attaches directly, not overlaid. Any edge
             // inside a nested file that points at one of them is flagged too, so the same file is
             // reached both directly and through another file.
-            var visited = new HashSet<string>();
+            var directTargets = new HashSet<string>();
             foreach (XrefEdge e in nodes[rootKey].Edges) {
                 if (e.Overlay || e.Missing)
                     continue;
-                visited.Add(e.TargetKey);
+                directTargets.Add(e.TargetKey);
             }
             foreach (XrefNode f in nodes.Values) {
                 foreach (XrefEdge e in f.Edges) {
                     if (e.IsRoot || e.Overlay || e.Missing)
                         continue;
-                    if (visited.Contains(e.TargetKey))
+                    if (directTargets.Contains(e.TargetKey))
                         MarkOffending(e, Strings.qx());
                 }
             }
@@ -167,12 +167,12 @@ namespace CadTools {
             int missCount = nodes.Values.Count(n => n.Missing);
             // Both counts match on reason text. MarkOffending appends further reasons to an edge,
             // so Contains still finds each marker when an edge carries several.
-            int offenders = queue.Count(e => e.Offending && e.Reason.Contains(Strings.rp()));
-            int extRefs = queue.Count(e => e.Offending && e.Reason.Contains(Strings.qx()));
+            int offenders = allEdges.Count(e => e.Offending && e.Reason.Contains(Strings.rp()));
+            int extRefs = allEdges.Count(e => e.Offending && e.Reason.Contains(Strings.qx()));
 
             // ---------- 4. report ----------
             var rsb = new StringBuilder();
-            string summary = Strings.qY() + Path.GetFileName(rootFull) + Strings.qy() + nodeCount + Strings.qZ() + queue.Count + Strings.qz();
+            string summary = Strings.qY() + Path.GetFileName(rootFull) + Strings.qy() + nodeCount + Strings.qZ() + allEdges.Count + Strings.qz();
             string missPart = missCount <= 0 ? Strings.w() : Strings.u() + missCount + Strings.RA();
             string truncPart = !truncated ? Strings.w() : Strings.Ra() + MaxFiles + Strings.RB() + MaxFiles + Strings.od();
             rsb.Append(summary + missPart + truncPart);
@@ -192,21 +192,21 @@ namespace CadTools {
                     + string.Join(Strings.Rc(), unresolved.Select(t => t.Name + Strings.oL() + Describe(t.Status) + Strings.v())));
             }
 
-            if (queue.Count == 0) {
+            if (allEdges.Count == 0) {
                 rsb.Append(Strings.RD());
             } else if (offenders == 0 && extRefs == 0) {
                 rsb.Append(Strings.Rd());
             } else {
                 rsb.Append(Strings.RE() + offenders + Strings.Re() + extRefs + Strings.RF());
                 int shown = 0;
-                foreach (XrefEdge e in queue.Where(x => x.Offending)) {
+                foreach (XrefEdge e in allEdges.Where(x => x.Offending)) {
                     shown++;
                     rsb.Append(Strings.Rf() + shown + Strings.RG() + Path.GetFileName(e.HostPath) + Strings.qy() + e.XrefName + Strings.oL() + e.Reason + Strings.v());
                 }
             }
             ed.WriteMessage(rsb.ToString());
 
-            if (queue.Count == 0)
+            if (allEdges.Count == 0)
                 return;
 
             // ---------- 5. candidates: referenced files whose backup still holds the original attachment ----------
