@@ -219,11 +219,11 @@ namespace CadTools {
                     continue;
                 if (f.Key == rootKey)
                     continue;
-                string holder = f.FullPath + Strings.Rg();
-                if (!File.Exists(holder))
+                string backupPath = f.FullPath + Strings.Rg();
+                if (!File.Exists(backupPath))
                     continue;
                 try {
-                    if (OverlaySwitchedSinceBackup(f.FullPath, holder))
+                    if (OverlaySwitchedSinceBackup(f.FullPath, backupPath))
                         candidates.Add(f.FullPath);
                 } catch {
                 }
@@ -249,9 +249,9 @@ namespace CadTools {
                 if (pko.StringResult == Strings.Rj()) {
                     // ---------- 6. unload the affected xrefs, then restore the backups ----------
                     candKeys = new HashSet<string>(candidates.Select(Norm));
-                    var snapNodes = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
+                    var attachedIds = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
                     foreach (XrefEntry info in attached) {
-                        snapNodes[info.Name] = info.Id;
+                        attachedIds[info.Name] = info.Id;
                     }
 
                     // Only the root's own xrefs can be unloaded from this drawing. So a direct
@@ -263,7 +263,7 @@ namespace CadTools {
                             continue;
                         if (!HasCandidateInChain(e.TargetKey))
                             continue;
-                        if (!snapNodes.TryGetValue(e.XrefName, out ObjectId pid))
+                        if (!attachedIds.TryGetValue(e.XrefName, out ObjectId pid))
                             continue;
                         unloadXrefs.Add(pid);
                     }
@@ -282,8 +282,8 @@ namespace CadTools {
                         }
                     }
 
-                    int brokenN = 0;
-                    var breakErrs = new List<string>();
+                    int restoredCount = 0;
+                    var restoreErrors = new List<string>();
                     foreach (string holder in candidates) {
                         // The current file is renamed aside rather than overwritten, so it can be
                         // put back if the copy fails. An older aside copy is deleted first because
@@ -294,24 +294,24 @@ namespace CadTools {
                                 File.Delete(hbak);
                             File.Move(holder, hbak);
                         } catch (System.Exception mex) {
-                            breakErrs.Add(Path.GetFileName(holder) + Strings.Rm() + mex.Message + Strings.v());
+                            restoreErrors.Add(Path.GetFileName(holder) + Strings.Rm() + mex.Message + Strings.v());
                             continue;
                         }
                         try {
                             // The backup is copied, not moved, so it stays in place for later
                             // runs.
                             File.Copy(holder + Strings.Rg(), holder, true);
-                            brokenN++;
+                            restoredCount++;
                         } catch (System.Exception cex) {
                             try {
                                 File.Move(hbak, holder);
                             } catch {
                             }
-                            breakErrs.Add(Path.GetFileName(holder) + Strings.RN() + cex.Message + Strings.v());
+                            restoreErrors.Add(Path.GetFileName(holder) + Strings.RN() + cex.Message + Strings.v());
                         }
                     }
 
-                    ed.WriteMessage(Strings.Rn() + brokenN + Strings.RO() + (brokenN > 0 ? Strings.Ro() : Strings.w()) + (breakErrs.Count > 0 ? Strings.RP() + string.Join(Strings.Rc(), breakErrs) + Strings.Rp() : Strings.w()));
+                    ed.WriteMessage(Strings.Rn() + restoredCount + Strings.RO() + (restoredCount > 0 ? Strings.Ro() : Strings.w()) + (restoreErrors.Count > 0 ? Strings.RP() + string.Join(Strings.Rc(), restoreErrors) + Strings.Rp() : Strings.w()));
 
                     if (unloadXrefs.Count > 0) {
                         try {
@@ -322,7 +322,7 @@ namespace CadTools {
                         }
 
                         int reloadedOk = 0;
-                        var psm = new List<string>();
+                        var notReloaded = new List<string>();
                         using (Transaction tr = db.TransactionManager.StartTransaction()) {
                             foreach (ObjectId pid in unloadXrefs) {
                                 try {
@@ -332,14 +332,14 @@ namespace CadTools {
                                     if (pbtr.XrefStatus == XrefStatus.Resolved || pbtr.XrefStatus == XrefStatus.Unreferenced)
                                         reloadedOk++;
                                     else
-                                        psm.Add(pbtr.Name + Strings.oL() + Describe(pbtr.XrefStatus) + Strings.v());
+                                        notReloaded.Add(pbtr.Name + Strings.oL() + Describe(pbtr.XrefStatus) + Strings.v());
                                 } catch {
                                 }
                             }
                             tr.Commit();
                         }
-                        ed.WriteMessage(psm.Count != 0
-                            ? string.Format(Strings.RQ(), psm.Count, string.Join(Strings.Rc(), psm))
+                        ed.WriteMessage(notReloaded.Count != 0
+                            ? string.Format(Strings.RQ(), notReloaded.Count, string.Join(Strings.Rc(), notReloaded))
                             : Strings.Rq() + unloadXrefs.Count + Strings.RR() + reloadedOk + Strings.Rr());
                     }
                 }
