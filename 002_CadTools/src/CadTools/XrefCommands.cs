@@ -355,23 +355,23 @@ namespace CadTools {
                 .GroupBy(e => e.XrefName, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             var sb = new StringBuilder(Strings.Rs() + attached.Count + Strings.RT());
-            var rows = new List<(ObjectId Id, string Name, XrefStatus Status, string MissingPath, bool Offending)>();
+            var rows = new List<(ObjectId Id, string Name, XrefStatus Status, string MissingPath, bool Bindable)>();
             for (int i = 0; i < attached.Count; i++) {
                 XrefEntry info = attached[i];
-                string extResolved = null;
+                string missingPath = null;
                 int nested = 0;
-                if (direct.TryGetValue(info.Name, out XrefEdge direct2) && !direct2.Missing) {
-                    extResolved = FindMissing(direct2.TargetKey, new HashSet<string> { direct2.TargetKey });
-                    nested = CountDescendants(direct2.TargetKey);
+                if (direct.TryGetValue(info.Name, out XrefEdge directEdge) && !directEdge.Missing) {
+                    missingPath = FindMissing(directEdge.TargetKey, new HashSet<string> { directEdge.TargetKey });
+                    nested = CountDescendants(directEdge.TargetKey);
                 }
 
-                bool offending = (info.Status == XrefStatus.Resolved || info.Status == XrefStatus.Unloaded) && extResolved == null;
+                bool bindable = (info.Status == XrefStatus.Resolved || info.Status == XrefStatus.Unloaded) && missingPath == null;
                 string stat = info.Status == XrefStatus.Resolved ? Strings.Rt() : info.Status == XrefStatus.Unloaded ? Strings.RU() : Describe(info.Status);
                 string line = Strings.Rf() + (i + 1) + Strings.RG() + info.Name + Strings.oL() + stat;
                 string nestedPart = nested <= 0 ? Strings.w() : Strings.Ru() + nested + Strings.RV();
-                sb.Append(line + nestedPart + (extResolved != null ? Strings.Rv() + BaseName(extResolved) : Strings.w()) + Strings.v());
+                sb.Append(line + nestedPart + (missingPath != null ? Strings.Rv() + BaseName(missingPath) : Strings.w()) + Strings.v());
 
-                rows.Add((info.Id, info.Name, info.Status, extResolved, offending));
+                rows.Add((info.Id, info.Name, info.Status, missingPath, bindable));
             }
             ed.WriteMessage(sb.ToString());
 
