@@ -387,8 +387,8 @@ namespace CadTools {
             // two keywords mark every row for detaching.
             var sel = new HashSet<int>();
             string raw = (pr.StringResult ?? Strings.w()).Trim();
-            bool selAll = raw == Strings.Rw() || raw == Strings.RX();
-            if (!selAll) {
+            bool detachAll = raw == Strings.Rw() || raw == Strings.RX();
+            if (!detachAll) {
                 if (raw.Length == 0) {
                     for (int k = 0; k < rows.Count; k++)
                         sel.Add(k + 1);
@@ -421,9 +421,9 @@ namespace CadTools {
 
             // Number of xrefs that will be detached. Confirmation is asked only when something
             // would be detached, and declining leaves the drawing untouched.
-            int selCandidates = selAll ? rows.Count : rows.Count - sel.Count;
-            if (selCandidates > 0) {
-                PromptKeywordOptions pko2 = new PromptKeywordOptions(Strings.RY() + sel.Count + Strings.Ry() + selCandidates + Strings.RZ());
+            int detachCount = detachAll ? rows.Count : rows.Count - sel.Count;
+            if (detachCount > 0) {
+                PromptKeywordOptions pko2 = new PromptKeywordOptions(Strings.RY() + sel.Count + Strings.Ry() + detachCount + Strings.RZ());
                 pko2.Keywords.Add(Strings.Rz(), Strings.rA());
                 pko2.Keywords.Add(Strings.ra(), Strings.rB());
                 pko2.Keywords.Default = Strings.Rz();
@@ -439,9 +439,9 @@ namespace CadTools {
             try {
                 DocumentLock docLock = doc.LockDocument();
                 using (docLock) {
-                    var attachCombo = new List<(ObjectId id, string name)>();
-                    var unattachCombo = new List<(ObjectId id, string name)>();
-                    var attachOnly = new List<(ObjectId id, string name)>();
+                    var toBind = new List<(ObjectId id, string name)>();
+                    var toDetach = new List<(ObjectId id, string name)>();
+                    var toReload = new List<(ObjectId id, string name)>();
                     var editErrs = new List<string>();
                     // Maps each block name to the row number printed above. Any xref block whose
                     // name has no row, or whose row was not chosen, goes to the detach list.
@@ -459,8 +459,8 @@ namespace CadTools {
                             }
                             if (!(btr.IsFromExternalReference || btr.IsFromOverlayReference))
                                 continue;
-                            if (selAll || !nameToIdx.TryGetValue(btr.Name, out int anIdx) || !sel.Contains(anIdx)) {
-                                unattachCombo.Add((id, btr.Name));
+                            if (detachAll || !nameToIdx.TryGetValue(btr.Name, out int anIdx) || !sel.Contains(anIdx)) {
+                                toDetach.Add((id, btr.Name));
                                 continue;
                             }
                             // Resolved xrefs are bound and Unreferenced ones are detached.
@@ -468,13 +468,13 @@ namespace CadTools {
                             // other status cannot be bound and is reported.
                             switch (btr.XrefStatus) {
                             case XrefStatus.Resolved:
-                                attachCombo.Add((id, btr.Name));
+                                toBind.Add((id, btr.Name));
                                 break;
                             case XrefStatus.Unreferenced:
-                                unattachCombo.Add((id, btr.Name));
+                                toDetach.Add((id, btr.Name));
                                 break;
                             case XrefStatus.Unloaded:
-                                attachOnly.Add((id, btr.Name));
+                                toReload.Add((id, btr.Name));
                                 break;
                             default:
                                 editErrs.Add(btr.Name + Strings.oL() + Describe(btr.XrefStatus) + Strings.v());
@@ -484,25 +484,25 @@ namespace CadTools {
                         tr.Commit();
                     }
 
-                    if (attachOnly.Count > 0) {
+                    if (toReload.Count > 0) {
                         var reloadIds = new ObjectIdCollection();
-                        foreach ((ObjectId id, string name) in attachOnly) reloadIds.Add(id);
+                        foreach ((ObjectId id, string name) in toReload) reloadIds.Add(id);
                         try {
                             db.ReloadXrefs(reloadIds);
                         } catch {
                         }
                         using (Transaction tr = db.TransactionManager.StartTransaction()) {
-                            foreach ((ObjectId id, string name) in attachOnly) {
-                                BlockTableRecord ar;
+                            foreach ((ObjectId id, string name) in toReload) {
+                                BlockTableRecord reloaded;
                                 try {
-                                    ar = (BlockTableRecord)tr.GetObject(id, OpenMode.ForRead);
+                                    reloaded = (BlockTableRecord)tr.GetObject(id, OpenMode.ForRead);
                                 } catch {
                                     continue;
                                 }
-                                if (ar.XrefStatus == XrefStatus.Resolved)
-                                    attachCombo.Add((id, name));
+                                if (reloaded.XrefStatus == XrefStatus.Resolved)
+                                    toBind.Add((id, name));
                                 else
-                                    editErrs.Add(name + Strings.rC() + Describe(ar.XrefStatus) + Strings.v());
+                                    editErrs.Add(name + Strings.rC() + Describe(reloaded.XrefStatus) + Strings.v());
                             }
                             tr.Commit();
                         }
@@ -512,17 +512,17 @@ namespace CadTools {
                         var strays = new List<ObjectId>();
                         using (Transaction tr = db.TransactionManager.StartTransaction()) {
                             foreach (ObjectId id in (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead)) {
-                                BlockTableRecord fd;
+                                BlockTableRecord btr;
                                 try {
-                                    fd = (BlockTableRecord)tr.GetObject(id, OpenMode.ForRead);
+                                    btr = (BlockTableRecord)tr.GetObject(id, OpenMode.ForRead);
                                 } catch {
                                     continue;
                                 }
-                                if (!(fd.IsFromExternalReference || fd.IsFromOverlayReference))
+                                if (!(btr.IsFromExternalReference || btr.IsFromOverlayReference))
                                     continue;
-                                if (knownNames.Contains(fd.Name))
+                                if (knownNames.Contains(btr.Name))
                                     continue;
-                                if (fd.XrefStatus == XrefStatus.FileNotFound || fd.XrefStatus == XrefStatus.Unresolved)
+                                if (btr.XrefStatus == XrefStatus.FileNotFound || btr.XrefStatus == XrefStatus.Unresolved)
                                     strays.Add(id);
                             }
                             tr.Commit();
@@ -541,7 +541,7 @@ namespace CadTools {
 
                     int bound = 0;
                     var stillXref = new List<string>();
-                    foreach ((ObjectId id, string name) in attachCombo) {
+                    foreach ((ObjectId id, string name) in toBind) {
                         // An xref whose chain still contains a missing file is not bound and is
                         // reported instead.
                         string missingPath = null;
@@ -578,22 +578,22 @@ namespace CadTools {
                     }
                     boundCount = bound;
 
-                    if (attachCombo.Count == 0)
+                    if (toBind.Count == 0)
                         ed.WriteMessage(Strings.re());
                     else
                         ed.WriteMessage(Strings.rF() + bound + Strings.rf());
                     if (stillXref.Count > 0)
                         ed.WriteMessage(string.Format(Strings.rG(), stillXref.Count, string.Join(Strings.Rc(), stillXref)));
 
-                    if (unattachCombo.Count > 0) {
+                    if (toDetach.Count > 0) {
                         var detachIds = new ObjectIdCollection();
-                        foreach ((ObjectId id, string name) in unattachCombo) detachIds.Add(id);
+                        foreach ((ObjectId id, string name) in toDetach) detachIds.Add(id);
                         try {
                             db.UnloadXrefs(detachIds);
                         } catch {
                         }
                         int detached = 0;
-                        foreach ((ObjectId id, string name) in unattachCombo) {
+                        foreach ((ObjectId id, string name) in toDetach) {
                             try {
                                 db.DetachXref(id);
                                 detached++;
