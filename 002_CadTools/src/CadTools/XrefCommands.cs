@@ -274,8 +274,7 @@ namespace CadTools {
                         try {
                             // The database is modified here, so the document is locked for the
                             // duration.
-                            DocumentLock pl = doc.LockDocument();
-                            using (pl)
+                            using (doc.LockDocument())
                                 db.UnloadXrefs(unloadXrefs);
                         } catch (System.Exception uex) {
                             ed.WriteMessage(Strings.Rl() + uex.Message);
@@ -315,8 +314,7 @@ namespace CadTools {
 
                     if (unloadXrefs.Count > 0) {
                         try {
-                            DocumentLock pl = doc.LockDocument();
-                            using (pl)
+                            using (doc.LockDocument())
                                 db.ReloadXrefs(unloadXrefs);
                         } catch {
                         }
@@ -437,8 +435,7 @@ namespace CadTools {
             // ---------- 7. repair: bind the selected xrefs, detach the others ----------
             int boundCount = 0;
             try {
-                DocumentLock docLock = doc.LockDocument();
-                using (docLock) {
+                using (doc.LockDocument()) {
                     var toBind = new List<(ObjectId id, string name)>();
                     var toDetach = new List<(ObjectId id, string name)>();
                     var toReload = new List<(ObjectId id, string name)>();
@@ -601,14 +598,13 @@ namespace CadTools {
                                 editErrs.Add(name + Strings.rH());
                             }
                         }
-                        Editor pe = ed;
-                        pe.WriteMessage(Strings.rh() + detached + Strings.rI());
+                        ed.WriteMessage(Strings.rh() + detached + Strings.rI());
                     }
                     if (editErrs.Count > 0)
                         ed.WriteMessage(Strings.rg() + string.Join(Strings.Rc(), editErrs));
                 }
-            } catch (System.Exception exx) {
-                ed.WriteMessage(Strings.ri() + exx.Message + Strings.rJ());
+            } catch (System.Exception ex) {
+                ed.WriteMessage(Strings.ri() + ex.Message + Strings.rJ());
                 return;
             }
 
