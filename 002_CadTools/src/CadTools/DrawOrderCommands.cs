@@ -83,7 +83,7 @@ namespace CadTools
                         // ③ 選択中かつアクティブ空間に属するID だけ採用（他空間混在の例外防止）
                         var targetIds = new ObjectIdCollection();
                         int skippedCount = 0, duplicateCount = 0;
-                        var seen = new System.Collections.Generic.HashSet<ObjectId>();
+                        var seen = new HashSet<ObjectId>();
                         foreach (ObjectId id in selection.Value.GetObjectIds())
                         {
                             // The same id can appear more than once in a selection. Each id is
