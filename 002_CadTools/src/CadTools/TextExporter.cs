@@ -347,18 +347,6 @@ namespace CadTools
         }
 
         private readonly record struct TextExportRow(string Type, string Layer, string Text,
-                                                      double Height, double Rotation, Autodesk.AutoCAD.Geometry.Point3d Position)
-        {
-            public void Deconstruct(out string type, out string layer, out string text,
-                                     out double height, out double rotation, out Autodesk.AutoCAD.Geometry.Point3d position)
-            {
-                type = Type;
-                layer = Layer;
-                text = Text;
-                height = Height;
-                rotation = Rotation;
-                position = Position;
-            }
-        }
+                                                      double Height, double Rotation, Autodesk.AutoCAD.Geometry.Point3d Position);
     }
 }
