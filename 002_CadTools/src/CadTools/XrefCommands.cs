@@ -96,7 +96,7 @@ namespace CadTools {
                         if (e.Missing)
                             continue;
                         if (nodes.ContainsKey(e.TargetKey))
-                            continue; // already known, avoid recursion
+                            continue; // already known, so scanned only once
                         if (nodes.Count >= MaxFiles) {
                             truncated = true;
                             continue;
