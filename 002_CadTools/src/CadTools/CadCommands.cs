@@ -1,4 +1,3 @@
-using System.Windows;
 using Autodesk.AutoCAD.Runtime;
 using Licensing;
 
@@ -13,7 +12,6 @@ namespace CadTools
         static CadCommands()
         {
             AssemblyLoader.Install();
-            return;
         }
 
         /// <summary>
@@ -26,7 +24,6 @@ namespace CadTools
             {
                 WindowLauncher.ShowMainWindow();
             }
-            return;
         }
 
         [CommandMethod("XNTOOL")]
@@ -36,7 +33,6 @@ namespace CadTools
             {
                 WindowLauncher.ShowMainWindow();
             }
-            return;
         }
 
         [CommandMethod("XNGUI")]
@@ -46,7 +42,6 @@ namespace CadTools
             {
                 WindowLauncher.ShowMainWindow();
             }
-            return;
         }
 
         /// <summary>
@@ -57,7 +52,6 @@ namespace CadTools
         {
             WindowLauncher.WriteLog(Resources.Strings.LicenseCommand());
             AppRuntime.ShowLicenseDialog();
-            return;
         }
 
         [CommandMethod("XN_PANELCFG")]
@@ -70,7 +64,6 @@ namespace CadTools
             {
                 RenraVia.PanelConfig.ExportInteractive(null);
             }
-            return;
         }
 
         [CommandMethod("XN_PANELSETTINGS")]
@@ -80,20 +73,18 @@ namespace CadTools
             if (AppInfo.RequireAutoCad())
             {
                 RenraVia.PanelUi.Load();
-                SettingsWindow.Show((Window)null);
+                SettingsWindow.Show(null);
             }
-            return;
         }
 
         [CommandMethod("XN_HKTEST")]
-        public void MainWorkflow()
+        public void ShowHotkeyTest()
         {
             WindowLauncher.WriteLog(Resources.Strings.HotkeyTestCommand());
             if (AppInfo.RequireAutoCad())
             {
                 WindowLauncher.ShowHotkeyWindow();
             }
-            return;
         }
     }
 }

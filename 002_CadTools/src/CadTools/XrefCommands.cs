@@ -69,7 +69,7 @@ namespace CadTools {
 
             // ---------- 2. build the recursive reference graph ----------
             var nodes = new Dictionary<string, XrefNode>();
-            var queue = new List<XrefEdge>();
+            var allEdges = new List<XrefEdge>();
             bool truncated = false;
 
             try {
@@ -83,7 +83,7 @@ namespace CadTools {
                 // in-memory state counts. IsRoot marks these edges so the nested pass at step 3
                 // can tell them apart.
                 root.Edges.AddRange(ScanRefs(db, rootFull, rootDir, true));
-                queue.AddRange(root.Edges);
+                allEdges.AddRange(root.Edges);
 
                 // Breadth-first walk over the files. A node is registered before it is scanned, so
                 // a file reached through several hosts or through a loop is read only once. The
@@ -96,7 +96,7 @@ namespace CadTools {
                         if (e.Missing)
                             continue;
                         if (nodes.ContainsKey(e.TargetKey))
-                            continue; // already known, avoid recursion
+                            continue; // already known, so scanned only once
                         if (nodes.Count >= MaxFiles) {
                             truncated = true;
                             continue;
@@ -111,7 +111,7 @@ namespace CadTools {
                         // error text. The walk goes on, and the tree marks that file.
                         try {
                             fn.Edges.AddRange(ScanRefs(e.TargetPath));
-                            queue.AddRange(fn.Edges);
+                            allEdges.AddRange(fn.Edges);
                         } catch (System.Exception ex) {
                             fn.ReadError = ex.Message;
                         }
@@ -120,7 +120,7 @@ namespace CadTools {
                 }
 
                 // mark edges that point to a file we could not locate
-                foreach (XrefEdge e in queue) {
+                foreach (XrefEdge e in allEdges) {
                     if (!e.Missing)
                         continue;
                     if (!nodes.ContainsKey(e.TargetKey)) {
@@ -148,17 +148,17 @@ namespace CadTools {
             // Second pass: collect the files the root attaches directly, not overlaid. Any edge
             // inside a nested file that points at one of them is flagged too, so the same file is
             // reached both directly and through another file.
-            var visited = new HashSet<string>();
+            var directTargets = new HashSet<string>();
             foreach (XrefEdge e in nodes[rootKey].Edges) {
                 if (e.Overlay || e.Missing)
                     continue;
-                visited.Add(e.TargetKey);
+                directTargets.Add(e.TargetKey);
             }
             foreach (XrefNode f in nodes.Values) {
                 foreach (XrefEdge e in f.Edges) {
                     if (e.IsRoot || e.Overlay || e.Missing)
                         continue;
-                    if (visited.Contains(e.TargetKey))
+                    if (directTargets.Contains(e.TargetKey))
                         MarkOffending(e, Strings.qx());
                 }
             }
@@ -167,12 +167,12 @@ namespace CadTools {
             int missCount = nodes.Values.Count(n => n.Missing);
             // Both counts match on reason text. MarkOffending appends further reasons to an edge,
             // so Contains still finds each marker when an edge carries several.
-            int offenders = queue.Count(e => e.Offending && e.Reason.Contains(Strings.rp()));
-            int extRefs = queue.Count(e => e.Offending && e.Reason.Contains(Strings.qx()));
+            int offenders = allEdges.Count(e => e.Offending && e.Reason.Contains(Strings.rp()));
+            int extRefs = allEdges.Count(e => e.Offending && e.Reason.Contains(Strings.qx()));
 
             // ---------- 4. report ----------
             var rsb = new StringBuilder();
-            string summary = Strings.qY() + Path.GetFileName(rootFull) + Strings.qy() + nodeCount + Strings.qZ() + queue.Count + Strings.qz();
+            string summary = Strings.qY() + Path.GetFileName(rootFull) + Strings.qy() + nodeCount + Strings.qZ() + allEdges.Count + Strings.qz();
             string missPart = missCount <= 0 ? Strings.w() : Strings.u() + missCount + Strings.RA();
             string truncPart = !truncated ? Strings.w() : Strings.Ra() + MaxFiles + Strings.RB() + MaxFiles + Strings.od();
             rsb.Append(summary + missPart + truncPart);
@@ -192,21 +192,21 @@ namespace CadTools {
                     + string.Join(Strings.Rc(), unresolved.Select(t => t.Name + Strings.oL() + Describe(t.Status) + Strings.v())));
             }
 
-            if (queue.Count == 0) {
+            if (allEdges.Count == 0) {
                 rsb.Append(Strings.RD());
             } else if (offenders == 0 && extRefs == 0) {
                 rsb.Append(Strings.Rd());
             } else {
                 rsb.Append(Strings.RE() + offenders + Strings.Re() + extRefs + Strings.RF());
                 int shown = 0;
-                foreach (XrefEdge e in queue.Where(x => x.Offending)) {
+                foreach (XrefEdge e in allEdges.Where(x => x.Offending)) {
                     shown++;
                     rsb.Append(Strings.Rf() + shown + Strings.RG() + Path.GetFileName(e.HostPath) + Strings.qy() + e.XrefName + Strings.oL() + e.Reason + Strings.v());
                 }
             }
             ed.WriteMessage(rsb.ToString());
 
-            if (queue.Count == 0)
+            if (allEdges.Count == 0)
                 return;
 
             // ---------- 5. candidates: referenced files whose backup still holds the original attachment ----------
@@ -219,11 +219,11 @@ namespace CadTools {
                     continue;
                 if (f.Key == rootKey)
                     continue;
-                string holder = f.FullPath + Strings.Rg();
-                if (!File.Exists(holder))
+                string backupPath = f.FullPath + Strings.Rg();
+                if (!File.Exists(backupPath))
                     continue;
                 try {
-                    if (OverlaySwitchedSinceBackup(f.FullPath, holder))
+                    if (OverlaySwitchedSinceBackup(f.FullPath, backupPath))
                         candidates.Add(f.FullPath);
                 } catch {
                 }
@@ -249,9 +249,9 @@ namespace CadTools {
                 if (pko.StringResult == Strings.Rj()) {
                     // ---------- 6. unload the affected xrefs, then restore the backups ----------
                     candKeys = new HashSet<string>(candidates.Select(Norm));
-                    var snapNodes = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
+                    var attachedIds = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
                     foreach (XrefEntry info in attached) {
-                        snapNodes[info.Name] = info.Id;
+                        attachedIds[info.Name] = info.Id;
                     }
 
                     // Only the root's own xrefs can be unloaded from this drawing. So a direct
@@ -263,7 +263,7 @@ namespace CadTools {
                             continue;
                         if (!HasCandidateInChain(e.TargetKey))
                             continue;
-                        if (!snapNodes.TryGetValue(e.XrefName, out ObjectId pid))
+                        if (!attachedIds.TryGetValue(e.XrefName, out ObjectId pid))
                             continue;
                         unloadXrefs.Add(pid);
                     }
@@ -274,16 +274,15 @@ namespace CadTools {
                         try {
                             // The database is modified here, so the document is locked for the
                             // duration.
-                            DocumentLock pl = doc.LockDocument();
-                            using (pl)
+                            using (doc.LockDocument())
                                 db.UnloadXrefs(unloadXrefs);
                         } catch (System.Exception uex) {
                             ed.WriteMessage(Strings.Rl() + uex.Message);
                         }
                     }
 
-                    int brokenN = 0;
-                    var breakErrs = new List<string>();
+                    int restoredCount = 0;
+                    var restoreErrors = new List<string>();
                     foreach (string holder in candidates) {
                         // The current file is renamed aside rather than overwritten, so it can be
                         // put back if the copy fails. An older aside copy is deleted first because
@@ -294,35 +293,34 @@ namespace CadTools {
                                 File.Delete(hbak);
                             File.Move(holder, hbak);
                         } catch (System.Exception mex) {
-                            breakErrs.Add(Path.GetFileName(holder) + Strings.Rm() + mex.Message + Strings.v());
+                            restoreErrors.Add(Path.GetFileName(holder) + Strings.Rm() + mex.Message + Strings.v());
                             continue;
                         }
                         try {
                             // The backup is copied, not moved, so it stays in place for later
                             // runs.
                             File.Copy(holder + Strings.Rg(), holder, true);
-                            brokenN++;
+                            restoredCount++;
                         } catch (System.Exception cex) {
                             try {
                                 File.Move(hbak, holder);
                             } catch {
                             }
-                            breakErrs.Add(Path.GetFileName(holder) + Strings.RN() + cex.Message + Strings.v());
+                            restoreErrors.Add(Path.GetFileName(holder) + Strings.RN() + cex.Message + Strings.v());
                         }
                     }
 
-                    ed.WriteMessage(Strings.Rn() + brokenN + Strings.RO() + (brokenN > 0 ? Strings.Ro() : Strings.w()) + (breakErrs.Count > 0 ? Strings.RP() + string.Join(Strings.Rc(), breakErrs) + Strings.Rp() : Strings.w()));
+                    ed.WriteMessage(Strings.Rn() + restoredCount + Strings.RO() + (restoredCount > 0 ? Strings.Ro() : Strings.w()) + (restoreErrors.Count > 0 ? Strings.RP() + string.Join(Strings.Rc(), restoreErrors) + Strings.Rp() : Strings.w()));
 
                     if (unloadXrefs.Count > 0) {
                         try {
-                            DocumentLock pl = doc.LockDocument();
-                            using (pl)
+                            using (doc.LockDocument())
                                 db.ReloadXrefs(unloadXrefs);
                         } catch {
                         }
 
                         int reloadedOk = 0;
-                        var psm = new List<string>();
+                        var notReloaded = new List<string>();
                         using (Transaction tr = db.TransactionManager.StartTransaction()) {
                             foreach (ObjectId pid in unloadXrefs) {
                                 try {
@@ -332,14 +330,14 @@ namespace CadTools {
                                     if (pbtr.XrefStatus == XrefStatus.Resolved || pbtr.XrefStatus == XrefStatus.Unreferenced)
                                         reloadedOk++;
                                     else
-                                        psm.Add(pbtr.Name + Strings.oL() + Describe(pbtr.XrefStatus) + Strings.v());
+                                        notReloaded.Add(pbtr.Name + Strings.oL() + Describe(pbtr.XrefStatus) + Strings.v());
                                 } catch {
                                 }
                             }
                             tr.Commit();
                         }
-                        ed.WriteMessage(psm.Count != 0
-                            ? string.Format(Strings.RQ(), psm.Count, string.Join(Strings.Rc(), psm))
+                        ed.WriteMessage(notReloaded.Count != 0
+                            ? string.Format(Strings.RQ(), notReloaded.Count, string.Join(Strings.Rc(), notReloaded))
                             : Strings.Rq() + unloadXrefs.Count + Strings.RR() + reloadedOk + Strings.Rr());
                     }
                 }
@@ -355,23 +353,23 @@ namespace CadTools {
                 .GroupBy(e => e.XrefName, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
             var sb = new StringBuilder(Strings.Rs() + attached.Count + Strings.RT());
-            var rows = new List<(ObjectId Id, string Name, XrefStatus Status, string MissingPath, bool Offending)>();
+            var rows = new List<(ObjectId Id, string Name, XrefStatus Status, string MissingPath, bool Bindable)>();
             for (int i = 0; i < attached.Count; i++) {
                 XrefEntry info = attached[i];
-                string extResolved = null;
+                string missingPath = null;
                 int nested = 0;
-                if (direct.TryGetValue(info.Name, out XrefEdge direct2) && !direct2.Missing) {
-                    extResolved = FindMissing(direct2.TargetKey, new HashSet<string> { direct2.TargetKey });
-                    nested = CountDescendants(direct2.TargetKey);
+                if (direct.TryGetValue(info.Name, out XrefEdge directEdge) && !directEdge.Missing) {
+                    missingPath = FindMissing(directEdge.TargetKey, new HashSet<string> { directEdge.TargetKey });
+                    nested = CountDescendants(directEdge.TargetKey);
                 }
 
-                bool offending = (info.Status == XrefStatus.Resolved || info.Status == XrefStatus.Unloaded) && extResolved == null;
+                bool bindable = (info.Status == XrefStatus.Resolved || info.Status == XrefStatus.Unloaded) && missingPath == null;
                 string stat = info.Status == XrefStatus.Resolved ? Strings.Rt() : info.Status == XrefStatus.Unloaded ? Strings.RU() : Describe(info.Status);
                 string line = Strings.Rf() + (i + 1) + Strings.RG() + info.Name + Strings.oL() + stat;
                 string nestedPart = nested <= 0 ? Strings.w() : Strings.Ru() + nested + Strings.RV();
-                sb.Append(line + nestedPart + (extResolved != null ? Strings.Rv() + BaseName(extResolved) : Strings.w()) + Strings.v());
+                sb.Append(line + nestedPart + (missingPath != null ? Strings.Rv() + BaseName(missingPath) : Strings.w()) + Strings.v());
 
-                rows.Add((info.Id, info.Name, info.Status, extResolved, offending));
+                rows.Add((info.Id, info.Name, info.Status, missingPath, bindable));
             }
             ed.WriteMessage(sb.ToString());
 
@@ -387,8 +385,8 @@ namespace CadTools {
             // two keywords mark every row for detaching.
             var sel = new HashSet<int>();
             string raw = (pr.StringResult ?? Strings.w()).Trim();
-            bool selAll = raw == Strings.Rw() || raw == Strings.RX();
-            if (!selAll) {
+            bool detachAll = raw == Strings.Rw() || raw == Strings.RX();
+            if (!detachAll) {
                 if (raw.Length == 0) {
                     for (int k = 0; k < rows.Count; k++)
                         sel.Add(k + 1);
@@ -421,9 +419,9 @@ namespace CadTools {
 
             // Number of xrefs that will be detached. Confirmation is asked only when something
             // would be detached, and declining leaves the drawing untouched.
-            int selCandidates = selAll ? rows.Count : rows.Count - sel.Count;
-            if (selCandidates > 0) {
-                PromptKeywordOptions pko2 = new PromptKeywordOptions(Strings.RY() + sel.Count + Strings.Ry() + selCandidates + Strings.RZ());
+            int detachCount = detachAll ? rows.Count : rows.Count - sel.Count;
+            if (detachCount > 0) {
+                PromptKeywordOptions pko2 = new PromptKeywordOptions(Strings.RY() + sel.Count + Strings.Ry() + detachCount + Strings.RZ());
                 pko2.Keywords.Add(Strings.Rz(), Strings.rA());
                 pko2.Keywords.Add(Strings.ra(), Strings.rB());
                 pko2.Keywords.Default = Strings.Rz();
@@ -437,11 +435,10 @@ namespace CadTools {
             // ---------- 7. repair: bind the selected xrefs, detach the others ----------
             int boundCount = 0;
             try {
-                DocumentLock docLock = doc.LockDocument();
-                using (docLock) {
-                    var attachCombo = new List<(ObjectId id, string name)>();
-                    var unattachCombo = new List<(ObjectId id, string name)>();
-                    var attachOnly = new List<(ObjectId id, string name)>();
+                using (doc.LockDocument()) {
+                    var toBind = new List<(ObjectId id, string name)>();
+                    var toDetach = new List<(ObjectId id, string name)>();
+                    var toReload = new List<(ObjectId id, string name)>();
                     var editErrs = new List<string>();
                     // Maps each block name to the row number printed above. Any xref block whose
                     // name has no row, or whose row was not chosen, goes to the detach list.
@@ -459,8 +456,8 @@ namespace CadTools {
                             }
                             if (!(btr.IsFromExternalReference || btr.IsFromOverlayReference))
                                 continue;
-                            if (selAll || !nameToIdx.TryGetValue(btr.Name, out int anIdx) || !sel.Contains(anIdx)) {
-                                unattachCombo.Add((id, btr.Name));
+                            if (detachAll || !nameToIdx.TryGetValue(btr.Name, out int anIdx) || !sel.Contains(anIdx)) {
+                                toDetach.Add((id, btr.Name));
                                 continue;
                             }
                             // Resolved xrefs are bound and Unreferenced ones are detached.
@@ -468,13 +465,13 @@ namespace CadTools {
                             // other status cannot be bound and is reported.
                             switch (btr.XrefStatus) {
                             case XrefStatus.Resolved:
-                                attachCombo.Add((id, btr.Name));
+                                toBind.Add((id, btr.Name));
                                 break;
                             case XrefStatus.Unreferenced:
-                                unattachCombo.Add((id, btr.Name));
+                                toDetach.Add((id, btr.Name));
                                 break;
                             case XrefStatus.Unloaded:
-                                attachOnly.Add((id, btr.Name));
+                                toReload.Add((id, btr.Name));
                                 break;
                             default:
                                 editErrs.Add(btr.Name + Strings.oL() + Describe(btr.XrefStatus) + Strings.v());
@@ -484,25 +481,25 @@ namespace CadTools {
                         tr.Commit();
                     }
 
-                    if (attachOnly.Count > 0) {
+                    if (toReload.Count > 0) {
                         var reloadIds = new ObjectIdCollection();
-                        foreach ((ObjectId id, string name) in attachOnly) reloadIds.Add(id);
+                        foreach ((ObjectId id, string name) in toReload) reloadIds.Add(id);
                         try {
                             db.ReloadXrefs(reloadIds);
                         } catch {
                         }
                         using (Transaction tr = db.TransactionManager.StartTransaction()) {
-                            foreach ((ObjectId id, string name) in attachOnly) {
-                                BlockTableRecord ar;
+                            foreach ((ObjectId id, string name) in toReload) {
+                                BlockTableRecord reloaded;
                                 try {
-                                    ar = (BlockTableRecord)tr.GetObject(id, OpenMode.ForRead);
+                                    reloaded = (BlockTableRecord)tr.GetObject(id, OpenMode.ForRead);
                                 } catch {
                                     continue;
                                 }
-                                if (ar.XrefStatus == XrefStatus.Resolved)
-                                    attachCombo.Add((id, name));
+                                if (reloaded.XrefStatus == XrefStatus.Resolved)
+                                    toBind.Add((id, name));
                                 else
-                                    editErrs.Add(name + Strings.rC() + Describe(ar.XrefStatus) + Strings.v());
+                                    editErrs.Add(name + Strings.rC() + Describe(reloaded.XrefStatus) + Strings.v());
                             }
                             tr.Commit();
                         }
@@ -512,17 +509,17 @@ namespace CadTools {
                         var strays = new List<ObjectId>();
                         using (Transaction tr = db.TransactionManager.StartTransaction()) {
                             foreach (ObjectId id in (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead)) {
-                                BlockTableRecord fd;
+                                BlockTableRecord btr;
                                 try {
-                                    fd = (BlockTableRecord)tr.GetObject(id, OpenMode.ForRead);
+                                    btr = (BlockTableRecord)tr.GetObject(id, OpenMode.ForRead);
                                 } catch {
                                     continue;
                                 }
-                                if (!(fd.IsFromExternalReference || fd.IsFromOverlayReference))
+                                if (!(btr.IsFromExternalReference || btr.IsFromOverlayReference))
                                     continue;
-                                if (knownNames.Contains(fd.Name))
+                                if (knownNames.Contains(btr.Name))
                                     continue;
-                                if (fd.XrefStatus == XrefStatus.FileNotFound || fd.XrefStatus == XrefStatus.Unresolved)
+                                if (btr.XrefStatus == XrefStatus.FileNotFound || btr.XrefStatus == XrefStatus.Unresolved)
                                     strays.Add(id);
                             }
                             tr.Commit();
@@ -541,7 +538,7 @@ namespace CadTools {
 
                     int bound = 0;
                     var stillXref = new List<string>();
-                    foreach ((ObjectId id, string name) in attachCombo) {
+                    foreach ((ObjectId id, string name) in toBind) {
                         // An xref whose chain still contains a missing file is not bound and is
                         // reported instead.
                         string missingPath = null;
@@ -578,22 +575,22 @@ namespace CadTools {
                     }
                     boundCount = bound;
 
-                    if (attachCombo.Count == 0)
+                    if (toBind.Count == 0)
                         ed.WriteMessage(Strings.re());
                     else
                         ed.WriteMessage(Strings.rF() + bound + Strings.rf());
                     if (stillXref.Count > 0)
                         ed.WriteMessage(string.Format(Strings.rG(), stillXref.Count, string.Join(Strings.Rc(), stillXref)));
 
-                    if (unattachCombo.Count > 0) {
+                    if (toDetach.Count > 0) {
                         var detachIds = new ObjectIdCollection();
-                        foreach ((ObjectId id, string name) in unattachCombo) detachIds.Add(id);
+                        foreach ((ObjectId id, string name) in toDetach) detachIds.Add(id);
                         try {
                             db.UnloadXrefs(detachIds);
                         } catch {
                         }
                         int detached = 0;
-                        foreach ((ObjectId id, string name) in unattachCombo) {
+                        foreach ((ObjectId id, string name) in toDetach) {
                             try {
                                 db.DetachXref(id);
                                 detached++;
@@ -601,14 +598,13 @@ namespace CadTools {
                                 editErrs.Add(name + Strings.rH());
                             }
                         }
-                        Editor pe = ed;
-                        pe.WriteMessage(Strings.rh() + detached + Strings.rI());
+                        ed.WriteMessage(Strings.rh() + detached + Strings.rI());
                     }
                     if (editErrs.Count > 0)
                         ed.WriteMessage(Strings.rg() + string.Join(Strings.Rc(), editErrs));
                 }
-            } catch (System.Exception exx) {
-                ed.WriteMessage(Strings.ri() + exx.Message + Strings.rJ());
+            } catch (System.Exception ex) {
+                ed.WriteMessage(Strings.ri() + ex.Message + Strings.rJ());
                 return;
             }
 
