@@ -1,5 +1,5 @@
-// Stand-in for Autodesk.AutoCAD.Runtime (command registration attributes), Autodesk.AutoCAD.Colors,
-// Autodesk.AutoCAD.GraphicsSystem and Autodesk.AutoCAD.Windows: only what the plug-in names.
+// Stand-in for Autodesk.AutoCAD.Runtime (command registration attributes) and
+// Autodesk.AutoCAD.Windows: only what the plug-in names.
 using System;
 
 namespace Autodesk.AutoCAD.Runtime
@@ -24,23 +24,8 @@ namespace Autodesk.AutoCAD.Runtime
     }
 }
 
-namespace Autodesk.AutoCAD.Colors
-{
-    /// <summary>Only named through a using alias in the plug-in; none of its values is used.</summary>
-    public enum ColorMethod { }
-}
-
-namespace Autodesk.AutoCAD.GraphicsSystem
-{
-    /// <summary>Only named through a using alias in the plug-in; nothing of it is called.</summary>
-    public sealed class Manager { }
-}
-
 namespace Autodesk.AutoCAD.Windows
 {
-    /// <summary>Only named through a using alias in the plug-in; nothing of it is called.</summary>
-    public class MenuItem { }
-
     /// <summary>The host's main window; the console host has no window handle.</summary>
     public sealed class Window
     {
