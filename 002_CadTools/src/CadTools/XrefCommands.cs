@@ -836,12 +836,12 @@ namespace CadTools {
 
                 bool isXref = false;
                 bool isOverlay = false;
-                string rawName = Strings.w();
+                string rawPath = Strings.w();
                 try {
                     isOverlay = btr.IsFromOverlayReference;
                     isXref = isOverlay || btr.IsFromExternalReference;
                     if (isXref)
-                        rawName = btr.PathName ?? Strings.w();
+                        rawPath = btr.PathName ?? Strings.w();
                 } catch {
                     continue;
                 }
@@ -853,19 +853,19 @@ namespace CadTools {
                     HostPath = hostPath,
                     HostDir = hostDir,
                     XrefName = btr.Name,
-                    RawPath = rawName,
+                    RawPath = rawPath,
                     Overlay = isOverlay,
                     IsRoot = rootEdges
                 };
                 // An edge that cannot be resolved gets a placeholder key instead of a path. It
                 // stays in the list so it can be reported and shown in the tree.
-                string resolved = ResolvePath(rawName, hostDir);
+                string resolved = ResolvePath(rawPath, hostDir);
                 if (resolved != null) {
                     edge.TargetPath = resolved;
                     edge.TargetKey = Norm(resolved);
                 } else {
                     edge.Missing = true;
-                    edge.TargetKey = Strings.rN() + rawName.Trim().ToUpperInvariant();
+                    edge.TargetKey = Strings.rN() + rawPath.Trim().ToUpperInvariant();
                 }
                 list.Add(edge);
             }
