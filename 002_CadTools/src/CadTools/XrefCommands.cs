@@ -119,7 +119,7 @@ namespace CadTools {
                     }
                 }
 
-                // mark edges that point to a file we could not locate
+                // add a placeholder node for each file an edge could not locate
                 foreach (XrefEdge e in allEdges) {
                     if (!e.Missing)
                         continue;
