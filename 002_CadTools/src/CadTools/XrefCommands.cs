@@ -167,8 +167,8 @@ namespace CadTools {
             int missCount = nodes.Values.Count(n => n.Missing);
             // Both counts match on reason text. MarkOffending appends further reasons to an edge,
             // so Contains still finds each marker when an edge carries several.
-            int offenders = allEdges.Count(e => e.Offending && e.Reason.Contains(Strings.rp()));
-            int extRefs = allEdges.Count(e => e.Offending && e.Reason.Contains(Strings.qx()));
+            int loopEdgeCount = allEdges.Count(e => e.Offending && e.Reason.Contains(Strings.rp()));
+            int repeatEdgeCount = allEdges.Count(e => e.Offending && e.Reason.Contains(Strings.qx()));
 
             // ---------- 4. report ----------
             var rsb = new StringBuilder();
@@ -194,10 +194,10 @@ namespace CadTools {
 
             if (allEdges.Count == 0) {
                 rsb.Append(Strings.RD());
-            } else if (offenders == 0 && extRefs == 0) {
+            } else if (loopEdgeCount == 0 && repeatEdgeCount == 0) {
                 rsb.Append(Strings.Rd());
             } else {
-                rsb.Append(Strings.RE() + offenders + Strings.Re() + extRefs + Strings.RF());
+                rsb.Append(Strings.RE() + loopEdgeCount + Strings.Re() + repeatEdgeCount + Strings.RF());
                 int shown = 0;
                 foreach (XrefEdge e in allEdges.Where(x => x.Offending)) {
                     shown++;
