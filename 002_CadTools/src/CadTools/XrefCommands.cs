@@ -242,11 +242,11 @@ namespace CadTools {
                 ko.Keywords.Add(Strings.Rj(), Strings.RK());
                 ko.Keywords.Add(Strings.Rk(), Strings.RL());
                 ko.Keywords.Default = Strings.Rj();
-                PromptResult pko = ed.GetKeywords(ko);
-                if (pko.Status != PromptStatus.OK)
+                PromptResult restoreChoice = ed.GetKeywords(ko);
+                if (restoreChoice.Status != PromptStatus.OK)
                     return;
 
-                if (pko.StringResult == Strings.Rj()) {
+                if (restoreChoice.StringResult == Strings.Rj()) {
                     // ---------- 6. unload the affected xrefs, then restore the backups ----------
                     candKeys = new HashSet<string>(candidates.Select(Norm));
                     var attachedIds = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
