@@ -805,11 +805,10 @@ namespace CadTools {
 
         /// <summary>Collect outgoing references in a DWG file.</summary>
         private static List<XrefEdge> ScanRefs(string path) {
-            var edges = new List<XrefEdge>();
             using (var d2 = new Database(false, true)) {
                 d2.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, true, null);
                 using (Transaction tr = d2.TransactionManager.StartTransaction()) {
-                    edges.AddRange(ScanRefs(d2, tr, path, Path.GetDirectoryName(path) ?? Strings.w(), false));
+                    List<XrefEdge> edges = ScanRefs(d2, tr, path, Path.GetDirectoryName(path) ?? Strings.w(), false);
                     tr.Commit();
                     return edges;
                 }
