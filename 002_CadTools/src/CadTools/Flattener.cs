@@ -119,8 +119,7 @@ namespace CadTools
                                 double minZ = 0.0;
                                 try
                                 {
-                                    Extents3d extents = entity.GeometricExtents;
-                                    minZ = extents.MinPoint.Z;
+                                    minZ = entity.GeometricExtents.MinPoint.Z;
                                 }
                                 catch
                                 {
