@@ -213,11 +213,11 @@ namespace CadTools
 
             // 2) 用户 AppData 下按版本目录查找
             var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            var key = DetectKey();
+            var versionFolder = DetectVersionFolder();
             // The fallback runs only when the CAD version maps to a known folder.
-            if (key != null)
+            if (versionFolder != null)
             {
-                var path = FindAcadLispUnder(Path.Combine(appData, Strings.Be(), Strings.BF() + key));
+                var path = FindAcadLispUnder(Path.Combine(appData, Strings.Be(), Strings.BF() + versionFolder));
                 if (path != null)
                 {
                     WindowLauncher.WriteLog("LISP目录 via 版本目录 → " + path);
@@ -254,7 +254,7 @@ namespace CadTools
 
         // ==================== 别名文件 ====================
         /// <summary>由 CAD 版本号得出版本目录名；未知版本返回 null。</summary>
-        private static string DetectKey()
+        private static string DetectVersionFolder()
         {
             try
             {
