@@ -175,7 +175,7 @@ namespace CadTools
                     // The count and the rubber band's base point advance only after a successful
                     // commit, so a failed click leaves the base point where it was.
                     copyCount++;
-                    basePoint = targetResult.Value; // 次区間の起点 = 今回クリック点（0ピッチ防止）
+                    basePoint = targetResult.Value; // 次のラバーバンドの起点 = 今回クリック点（複写量は常に1点目から）
                     ed.WriteMessage($"{Resources.Strings.LineCopyDonePrefix()}{copyCount}{Resources.Strings.LineCopyDoneSuffix()}");
                 }
                 catch (System.Exception ex)
