@@ -162,7 +162,7 @@ namespace Licensing
             Action<int> onFound = null,
             CancellationToken ct = default) {
 
-            var units = new List<SheetEntry>();
+            var entries = new List<SheetEntry>();
 
             // Paths are trimmed of blanks and surrounding quotes, then missing files and prefixed
             // files are dropped. Duplicates are removed case-insensitively and the rest are
@@ -238,7 +238,7 @@ namespace Licensing
                     pw = longSide;
                     ph = shortSide;
 
-                    units.Add(new SheetEntry {
+                    entries.Add(new SheetEntry {
                         DwgPath = path, Layout = l.Name,
                         DrawingNo = drawingNo,
                         OwnMedia = l.OwnMedia,
@@ -265,8 +265,8 @@ namespace Licensing
 
                 onFound?.Invoke(found);
             }
-            log?.Invoke(string.Format(Strings.CandidatesFormed, units.Count));
-            return units;
+            log?.Invoke(string.Format(Strings.CandidatesFormed, entries.Count));
+            return entries;
         }
 
         public static bool IsTemplateFile(string path) =>
@@ -655,7 +655,7 @@ namespace Licensing
 
         /// <summary>PlotSettings에 출력 조건 적용.</summary>
         static void ApplySettings(
-            PlotSettings ps, PlotSettings2 s, SheetEntry u,
+            PlotSettings ps, PlotSettings2 s, SheetEntry sheet,
             Action<string> log) {
 
             // Layout 에서 복사한 PlotSettings 위에 사용자 설정을 차례로 덮어쓴다.
@@ -678,12 +678,12 @@ namespace Licensing
             string media = null;
             if (!s.AutoPaperSize && !string.IsNullOrEmpty(s.PaperSize)) {
                 media = s.PaperSize;                        // 용지 크기 명시 지정 — 최우선
-            } else if (u.OwnMedia.Length > 0) {
+            } else if (sheet.OwnMedia.Length > 0) {
                 // 명시 이름이 장치 목록에 없으면 크기로 대체
-                media = HasMedia(s.DeviceName, u.OwnMedia)
-                    ? u.OwnMedia : FindClosestMedia(s.DeviceName, u.PaperW, u.PaperH);
-            } else if (u.PaperW > 1) {
-                media = FindClosestMedia(s.DeviceName, u.PaperW, u.PaperH);
+                media = HasMedia(s.DeviceName, sheet.OwnMedia)
+                    ? sheet.OwnMedia : FindClosestMedia(s.DeviceName, sheet.PaperW, sheet.PaperH);
+            } else if (sheet.PaperW > 1) {
+                media = FindClosestMedia(s.DeviceName, sheet.PaperW, sheet.PaperH);
             }
             if (!string.IsNullOrEmpty(media))
                 Try("MediaName=" + media + Strings.LabelEnd, () => psv.SetCanonicalMediaName(ps, media));
