@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -602,10 +601,10 @@ public partial class BatchPlotWindow : Window
     // ------------------------------------------------------------------ 拖放文件
 
     /// <summary>从拖放数据里收集 dwg：文件夹按是否包含子文件夹展开，单个文件只收 .dwg。</summary>
-    private static System.Collections.Generic.List<string> DroppedDwgs(System.Windows.IDataObject? data, bool includeSubfolders)
+    private static List<string> DroppedDwgs(IDataObject? data, bool includeSubfolders)
     {
-        var files = new System.Collections.Generic.List<string>();
-        if (data?.GetData(System.Windows.DataFormats.FileDrop) is not string[] paths) return files;
+        var files = new List<string>();
+        if (data?.GetData(DataFormats.FileDrop) is not string[] paths) return files;
         foreach (var raw in paths)
         {
             var p = (raw ?? "").Trim().Trim('\"');
@@ -625,14 +624,14 @@ public partial class BatchPlotWindow : Window
         return files;
     }
 
-    private void ListArea_DragOver(object sender, System.Windows.DragEventArgs e)
+    private void ListArea_DragOver(object sender, DragEventArgs e)
     {
-        bool ok = e.Data?.GetDataPresent(System.Windows.DataFormats.FileDrop) == true;
-        e.Effects = ok ? System.Windows.DragDropEffects.Copy : System.Windows.DragDropEffects.None;
+        bool ok = e.Data?.GetDataPresent(DataFormats.FileDrop) == true;
+        e.Effects = ok ? DragDropEffects.Copy : DragDropEffects.None;
         e.Handled = true;
     }
 
-    private void ListArea_Drop(object sender, System.Windows.DragEventArgs e)
+    private void ListArea_Drop(object sender, DragEventArgs e)
     {
         e.Handled = true;
         var files = DroppedDwgs(e.Data, ChkSub.IsChecked == true);
@@ -688,7 +687,7 @@ public partial class BatchPlotWindow : Window
     private void SetStatus(string msg) => StatusText.Text = msg;
 
     /// <summary>滚轮先滚表格：表格已在最上/最下边时继续推动，就改为滚动整个窗口。</summary>
-    private void Grid_PreviewMouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
+    private void Grid_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
     {
         try
         {
@@ -707,13 +706,13 @@ public partial class BatchPlotWindow : Window
     }
 
     /// <summary>沿可视树向下查找第一个 ScrollViewer。</summary>
-    private static System.Windows.Controls.ScrollViewer? FindScrollViewer(System.Windows.DependencyObject root)
+    private static ScrollViewer? FindScrollViewer(DependencyObject root)
     {
-        if (root is System.Windows.Controls.ScrollViewer sv) return sv;
-        int n = System.Windows.Media.VisualTreeHelper.GetChildrenCount(root);
+        if (root is ScrollViewer sv) return sv;
+        int n = VisualTreeHelper.GetChildrenCount(root);
         for (int i = 0; i < n; i++)
         {
-            var found = FindScrollViewer(System.Windows.Media.VisualTreeHelper.GetChild(root, i));
+            var found = FindScrollViewer(VisualTreeHelper.GetChild(root, i));
             if (found != null) return found;
         }
         return null;
