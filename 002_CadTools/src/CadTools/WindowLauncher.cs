@@ -93,7 +93,7 @@ namespace CadTools
                 catch (System.Exception ex)
                 {
                     WriteLog("XNHUB ShowModelessWindow 失败 → 改用 Show+owner: " + ex.GetType().Name + ": " + ex.Message);
-                    // fallback 1: Show + assign owner (keeps the window on top of AutoCAD)
+                    // fallback: Show + assign owner (keeps the window on top of AutoCAD)
                     try
                     {
                         // Giving the window AutoCAD's main frame as its Win32 owner before Show
