@@ -3,11 +3,13 @@ using System.Collections.Generic;
 namespace AlriZo
 {
     /// <summary>
-    /// What the command line asked for. Program.Main fills it; both forms only read it.
+    /// What the command line asked for. Program.Parse fills it from the arguments; the installer
+    /// also fills one for the uninstall dialog it opens.
     /// </summary>
     internal sealed class StartOptions
     {
-        /// <summary>Folder to install to or uninstall from. Blank means the default folder.</summary>
+        /// <summary>Folder to install to or uninstall from. Blank means the default folder; the
+        /// uninstall dialog first tries the registered install's folder.</summary>
         public string InstallDir;
         /// <summary>Set by --uninstall, which opens UninstallForm instead of the installer.</summary>
         public bool Uninstall;
